@@ -1,0 +1,289 @@
+using System;
+using System.Data;
+using System.Data.Entity;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+
+using static MELRADEXEntityHelperLib.EntityHelper;
+using static MELRADEXStdBaseWLib.MELRADEXBaseW;
+
+namespace MftDbLib
+{
+	public partial class MftDb
+	{
+		public async Task<LandaRia.MELRADEXException> InitHubDBForServiceAsync()
+		{
+			// Stays 0 if entering the trace throws, so the exit in finally still has a value to
+			// close.
+			int melradexEnter = 0;
+			// The default result is the "Not a hub service" error. It is returned on every early
+			// exit, and success replaces it with null.
+			LandaRia.MELRADEXException melradexException = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, false, null, 0, "Not a hub service. ", LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.DBMaintenance, "");
+			try
+			{
+				melradexEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".InitHubDBForServiceAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
+				if (MftDb.MftDBDataSet == null)
+				{
+					LoadMFTDbConfig();
+				}
+				// An empty configuration is treated as not being a hub.
+				if (MftDb.MftDBDataSet.DBConfig.Count() == 0)
+				{
+					return melradexException;
+				}
+				LandaRia.MELRADEXException validateException = await ValidateDBAsync(ValidateDB_Options.None, null, null);
+				if (validateException != null)
+				{
+					melradexException = validateException;
+					return melradexException;
+				}
+				using (MFTEntitiesWrapper wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+				{
+					MftEntities entities = wrapper.MFTEntities;
+					// The name is matched without regard to case, and only a row with a nonzero
+					// HubId counts. With no matching row FirstOrDefault yields false.
+					_IsHubService = entities.Servers.Where((Server s) => s.ServerName.ToUpper() == MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper && s.HubId != 0).Select((Server s) => true).FirstOrDefault();
+				}
+				if (!IsHubService)
+				{
+					return melradexException;
+				}
+				using (MFTEntitiesWrapper wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+				{
+					MftEntities EntitiesContext = wrapper.MFTEntities;
+					// This second lookup matches the computer name exactly, not in upper case. It
+					// throws when no row is found, which the catch below reports as unable to open
+					// the database.
+					if (ExecuteLinqQuery(() => (from s in EntitiesContext.Servers
+						where s.ServerName == MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName
+						select s.ServerId).FirstOrDefault(), "SourceAgentId") == 0)
+					{
+						throw new ApplicationException("No agent configuration was found for the local machine in the Hub Database. ");
+					}
+				}
+				BuildDBConfigDataset(false, 0);
+				melradexException = null;
+				return melradexException;
+			}
+			catch (Exception ex)
+			{
+				// Every failure is logged and returned as a critical error instead of being thrown
+				// to the caller.
+				melradexException = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0, "Unable to open database. ", LandaRia.MELRADEXBase.EventSeverity.Critical, LandaRia.MELRADEXBase.EventCategory.DBOpenClose, "");
+				using (MELRADEXStdBaseWLib.MELRADEXBaseW melradexBaseW = new MELRADEXStdBaseWLib.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
+				{
+					melradexBaseW.MELRADEX_LogEvent(melradexException.ToString(), EventLogEntryType.Error, 0);
+				}
+				return melradexException;
+			}
+			finally
+			{
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(melradexEnter);
+			}
+		}
+
+		public async Task SetHubIdForNewDatabaseAsync(MftEntities EntitiesContext, string AgentReg1, string AgentReg2, X509FindType AgentCertFindType, string AgentCertMatchValue)
+		{
+			int melradexEnter = 0;
+			try
+			{
+				melradexEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SetHubIdForNewDatabaseAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
+				string CurrentMachine = MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName;
+				// New hub number is one above the highest HubId of any server, so each hub in the
+				// table gets a distinct number. Example: highest HubId 3 gives 4. The checked cast
+				// throws once the result passes 32767 rather than wrapping to a negative number.
+				_HubId = checked((short)(1 + Convert.ToInt16(EntitiesContext.Servers.Select((Server s) => s).Max((Server s) => s.HubId))));
+				if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+				{
+					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"HubId set to {_HubId:n0}", true, true);
+				}
+				Server server = await EntitiesContext.Servers.Where((Server s) => s.ServerName == CurrentMachine).FirstOrDefaultAsync();
+				if (server == null)
+				{
+					// A new server takes the next ServerId above the current maximum. Example:
+					// highest ServerId 12 gives 13.
+					int y = checked(EntitiesContext.Servers.Select((Server s) => s.ServerId).Max() + 1);
+					Server newServer = new Server();
+					newServer.AgentOptions = 0;
+					newServer.AgentReg1 = "";
+					newServer.AgentReg2 = "";
+					newServer.AgentTracePath = "";
+					newServer.AlterDate = DateTime.UtcNow;
+					newServer.AlterHubId = 0;
+					newServer.AlterUser = UserAndMachineNames;
+					newServer.CertFindType = 7;
+					newServer.CertMatchValue = "";
+					newServer.ClientId = "";
+					newServer.DateChecked = LandaRia.MELRADEXBase.DBDateZero;
+					newServer.DBReg1 = "";
+					newServer.DBReg2 = "";
+					newServer.DomainName = "";
+					newServer.Flags = 256;
+					newServer.HistoryRetention = 0;
+					newServer.HubId = _HubId;
+					newServer.IsEnabled = true;
+					newServer.LicensedUse = 0;
+					newServer.MaxBlockSizeK = 0;
+					newServer.MaxDiskBusy = 0f;
+					newServer.MaxFileCopies = 0;
+					newServer.NetSubType = 0;
+					newServer.NetType = 0;
+					newServer.ProductUse = 4;
+					newServer.Provider = "";
+					newServer.Security = "";
+					newServer.Security2 = 0;
+					newServer.SendIPAddress = "";
+					newServer.ServerId = y;
+					newServer.ServerName = CurrentMachine;
+					newServer.ServiceConfigFlags = 0;
+					newServer.ServiceVersion = "";
+					newServer.StorageAccessName = "";
+					newServer.StorageType = 0;
+					newServer.SV_Flags = 0;
+					newServer.SV_Type = 0;
+					newServer.SystemLimitBytesPerMS = 0f;
+					newServer.SystemLimitPercentOfNet = 0f;
+					newServer.VersionMajor = 0;
+					newServer.VersionMinor = 0;
+					server = newServer;
+					EntitiesContext.Servers.Add(server);
+					// Two listeners are registered on port 7033. They differ only in encryption
+					// type and flags: this one uses encryption type 0 and flags 0, and the next
+					// uses the default config encryption type and flags 64.
+					AgentConfig @as = new AgentConfig();
+					@as.AgentConfigId = Guid.NewGuid();
+					@as.AgentId = server.ServerId;
+					@as.BindingType = 2;
+					@as.EncryptionType = 0;
+					@as.Flags = 0;
+					@as.PortNumber = 7033;
+					@as.ListenAccessName = "";
+					@as.AlterDate = DateTime.UtcNow;
+					@as.AlterUser = UserAndMachineNames;
+					@as.AlterHubId = 0;
+					EntitiesContext.AgentConfigs.Add(@as);
+					AgentConfig by = new AgentConfig();
+					by.AgentConfigId = Guid.NewGuid();
+					by.AgentId = server.ServerId;
+					by.BindingType = 2;
+					by.EncryptionType = (int)MELRADEXComConfigLib.ConnectionConfig.DefaultConfigEncryptionType;
+					by.Flags = 64;
+					by.PortNumber = 7033;
+					by.ListenAccessName = "";
+					by.AlterDate = DateTime.UtcNow;
+					by.AlterUser = UserAndMachineNames;
+					by.AlterHubId = 0;
+					EntitiesContext.AgentConfigs.Add(by);
+				}
+				// These fields are set on both new and existing server rows, so the passed
+				// registration and certificate values overwrite any stored ones.
+				server.ProductUse = 4;
+				server.AgentReg1 = AgentReg1;
+				server.AgentReg2 = AgentReg2;
+				server.CertFindType = (int)AgentCertFindType;
+				server.CertMatchValue = AgentCertMatchValue;
+				server.HubId = HubId;
+				// Flag 128 is set only for a nonzero hub number. The OR keeps any other service
+				// config bits already on the row.
+				if (HubId != 0)
+				{
+					server.ServiceConfigFlags |= 128;
+				}
+				// The server and listener rows are saved before the range records are read or
+				// built.
+				await SaveChangesAsync(EntitiesContext);
+				// The ServerId 0 row named "MasterRange" is the shared range record. It is created
+				// only once, on the first hub set up in this database, and later calls skip this
+				// block.
+				if (ExecuteLinqQuery(() => EntitiesContext.HubControls.FirstOrDefault((HubControl c) => c.ServerId == 0), "MasterRanageRecord") == null)
+				{
+					// Grouping every row under the constant key 1 lets one query return the column
+					// maxima. With no HubControl rows there is no group, so the result is null and
+					// the ranges start from their defaults.
+					var fs = EntitiesContext.HubControls.GroupBy((HubControl c) => 1).Select((IGrouping<int, HubControl> Group) => new
+					{
+						MaxServerId = Group.Max((HubControl x) => x.ServerIdLast),
+						MaxVolumeId = Group.Max((HubControl x) => x.VolumeIdLast),
+						MaxFileId = Group.Max((HubControl x) => x.FileIdLast),
+						MaxEncryptionId = Group.Max((HubControl x) => x.EncryptionIdLast),
+						MaxExecId = Group.Max((HubControl x) => x.ExecIdLast),
+						MaxCompletionId = Group.Max((HubControl x) => x.CompletionIdLast)
+					}).FirstOrDefault();
+					HubControl il = new HubControl();
+					il.AlterDate = DateTime.UtcNow;
+					il.HubId = 0;
+					il.HubDBGuid = DBGuid;
+					il.Flags = 0;
+					il.IsActive = false;
+					il.IsGroupMaster = false;
+					il.IsHubMaster = false;
+					il.IsHub = false;
+					il.ServerId = 0;
+					il.ServerName = "MasterRange";
+					il.RuleSetInstanceIdNext = 1;
+					if (fs == null)
+					{
+						il.CompletionIdNext = 1L;
+						il.EncryptionIdNext = 1;
+						il.ExecIdNext = 1L;
+						il.FileIdNext = 1L;
+						// ServerId 1 is treated as already taken, so server numbering continues
+						// from 2.
+						il.ServerIdNext = 2;
+						il.VolumeIdNext = 1;
+					}
+					else
+					{
+						// Each next value continues one past the highest last value any hub has
+						// recorded. Example: FileIdLast maxima 10 and 250 give FileIdNext 251.
+						// Checked arithmetic throws at the type limit instead of wrapping.
+						il.CompletionIdNext = checked(fs.MaxCompletionId + 1L);
+						il.EncryptionIdNext = checked(fs.MaxEncryptionId + 1);
+						il.ExecIdNext = checked(fs.MaxExecId + 1L);
+						il.FileIdNext = checked(fs.MaxFileId + 1L);
+						il.ServerIdNext = checked(fs.MaxServerId + 1);
+						il.VolumeIdNext = checked(fs.MaxVolumeId + 1);
+					}
+					EntitiesContext.HubControls.Add(il);
+					await SaveChangesAsync(EntitiesContext);
+				}
+				// This hub's own control row is always added, even when the master range row
+				// already existed. A repeat call therefore adds another row for this hub.
+				HubControl hubControl = new HubControl();
+				hubControl.AlterDate = DateTime.UtcNow;
+				hubControl.HubId = _HubId;
+				hubControl.HubDBGuid = DBGuid;
+				hubControl.Flags = 0;
+				hubControl.IsActive = false;
+				hubControl.IsGroupMaster = true;
+				hubControl.IsHubMaster = true;
+				hubControl.IsHub = true;
+				hubControl.ServerId = server.ServerId;
+				hubControl.ServerName = server.ServerName;
+				hubControl.RuleSetInstanceIdNext = 1;
+				EntitiesContext.HubControls.Add(hubControl);
+				await SaveChangesAsync(EntitiesContext);
+			}
+			catch (Exception kq)
+			{
+				// The error details are attached and the exception is rethrown, so the caller
+				// decides how to handle the failure.
+				MELRADEXBaseSource.MELRADEX_AssertErrAttach(kq, "", "");
+				throw;
+			}
+			finally
+			{
+				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(melradexEnter);
+			}
+		}
+	}
+}
