@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using SPIBaseSource;
+using static SPIBaseSource;
 
 namespace MftDbLib
 {

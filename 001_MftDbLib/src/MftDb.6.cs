@@ -13,24 +13,24 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 
-using static MELRADEXEntityHelperLib.EntityHelper;
-using static MELRADEXStdBaseWLib.MELRADEXBaseW;
+using static SPIEntityHelperLib.EntityHelper;
+using static SPIStdBaseWLib.SPIBaseW;
 
 namespace MftDbLib
 {
 	public partial class MftDb
 	{
-		public async Task<LandaRia.MELRADEXException> InitHubDBForServiceAsync()
+		public async Task<LandaRia.SPIException> InitHubDBForServiceAsync()
 		{
 			// Stays 0 if entering the trace throws, so the exit in finally still has a value to
 			// close.
-			int melradexEnter = 0;
+			int spiEnter = 0;
 			// The default result is the "Not a hub service" error. It is returned on every early
 			// exit, and success replaces it with null.
-			LandaRia.MELRADEXException melradexException = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, false, null, 0, "Not a hub service. ", LandaRia.MELRADEXBase.EventSeverity.Error, LandaRia.MELRADEXBase.EventCategory.DBMaintenance, "");
+			LandaRia.SPIException spiException = new LandaRia.SPIException(SPIBaseSource.cSPI, false, null, 0, "Not a hub service. ", LandaRia.SPIBase.EventSeverity.Error, LandaRia.SPIBase.EventCategory.DBMaintenance, "");
 			try
 			{
-				melradexEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".InitHubDBForServiceAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
+				spiEnter = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".InitHubDBForServiceAsync", LandaRia.SPIBase.EnterExitTraceLevels.Full);
 				if (MftDb.MftDBDataSet == null)
 				{
 					LoadMFTDbConfig();
@@ -38,24 +38,24 @@ namespace MftDbLib
 				// An empty configuration is treated as not being a hub.
 				if (MftDb.MftDBDataSet.DBConfig.Count() == 0)
 				{
-					return melradexException;
+					return spiException;
 				}
-				LandaRia.MELRADEXException validateException = await ValidateDBAsync(ValidateDB_Options.None, null, null);
+				LandaRia.SPIException validateException = await ValidateDBAsync(ValidateDB_Options.None, null, null);
 				if (validateException != null)
 				{
-					melradexException = validateException;
-					return melradexException;
+					spiException = validateException;
+					return spiException;
 				}
 				using (MFTEntitiesWrapper wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
 				{
 					MftEntities entities = wrapper.MFTEntities;
 					// The name is matched without regard to case, and only a row with a nonzero
 					// HubId counts. With no matching row FirstOrDefault yields false.
-					_IsHubService = entities.Servers.Where((Server s) => s.ServerName.ToUpper() == MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper && s.HubId != 0).Select((Server s) => true).FirstOrDefault();
+					_IsHubService = entities.Servers.Where((Server s) => s.ServerName.ToUpper() == SPIStdBaseWLib.MachineName.LocalMachine.ComputerNameUpper && s.HubId != 0).Select((Server s) => true).FirstOrDefault();
 				}
 				if (!IsHubService)
 				{
-					return melradexException;
+					return spiException;
 				}
 				using (MFTEntitiesWrapper wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
 				{
@@ -64,47 +64,47 @@ namespace MftDbLib
 					// throws when no row is found, which the catch below reports as unable to open
 					// the database.
 					if (ExecuteLinqQuery(() => (from s in EntitiesContext.Servers
-						where s.ServerName == MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName
+						where s.ServerName == SPIStdBaseWLib.MachineName.LocalMachine.ComputerName
 						select s.ServerId).FirstOrDefault(), "SourceAgentId") == 0)
 					{
 						throw new ApplicationException("No agent configuration was found for the local machine in the Hub Database. ");
 					}
 				}
 				BuildDBConfigDataset(false, 0);
-				melradexException = null;
-				return melradexException;
+				spiException = null;
+				return spiException;
 			}
 			catch (Exception ex)
 			{
 				// Every failure is logged and returned as a critical error instead of being thrown
 				// to the caller.
-				melradexException = new LandaRia.MELRADEXException(MELRADEXBaseSource.cMELRADEX, ex, 0, "Unable to open database. ", LandaRia.MELRADEXBase.EventSeverity.Critical, LandaRia.MELRADEXBase.EventCategory.DBOpenClose, "");
-				using (MELRADEXStdBaseWLib.MELRADEXBaseW melradexBaseW = new MELRADEXStdBaseWLib.MELRADEXBaseW(MELRADEXBaseSource.cMELRADEX))
+				spiException = new LandaRia.SPIException(SPIBaseSource.cSPI, ex, 0, "Unable to open database. ", LandaRia.SPIBase.EventSeverity.Critical, LandaRia.SPIBase.EventCategory.DBOpenClose, "");
+				using (SPIStdBaseWLib.SPIBaseW spiBaseW = new SPIStdBaseWLib.SPIBaseW(SPIBaseSource.cSPI))
 				{
-					melradexBaseW.MELRADEX_LogEvent(melradexException.ToString(), EventLogEntryType.Error, 0);
+					spiBaseW.SPI_LogEvent(spiException.ToString(), EventLogEntryType.Error, 0);
 				}
-				return melradexException;
+				return spiException;
 			}
 			finally
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(melradexEnter);
+				SPIBaseSource.cSPI.SPIExit(spiEnter);
 			}
 		}
 
 		public async Task SetHubIdForNewDatabaseAsync(MftEntities EntitiesContext, string AgentReg1, string AgentReg2, X509FindType AgentCertFindType, string AgentCertMatchValue)
 		{
-			int melradexEnter = 0;
+			int spiEnter = 0;
 			try
 			{
-				melradexEnter = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".SetHubIdForNewDatabaseAsync", LandaRia.MELRADEXBase.EnterExitTraceLevels.Full);
-				string CurrentMachine = MELRADEXStdBaseWLib.MachineName.LocalMachine.ComputerName;
+				spiEnter = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".SetHubIdForNewDatabaseAsync", LandaRia.SPIBase.EnterExitTraceLevels.Full);
+				string CurrentMachine = SPIStdBaseWLib.MachineName.LocalMachine.ComputerName;
 				// New hub number is one above the highest HubId of any server, so each hub in the
 				// table gets a distinct number. Example: highest HubId 3 gives 4. The checked cast
 				// throws once the result passes 32767 rather than wrapping to a negative number.
 				_HubId = checked((short)(1 + Convert.ToInt16(EntitiesContext.Servers.Select((Server s) => s).Max((Server s) => s.HubId))));
-				if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+				if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
 				{
-					MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg($"HubId set to {_HubId:n0}", true, true);
+					SPIBaseSource.cSPI.cSPILog.InsertMsg($"HubId set to {_HubId:n0}", true, true);
 				}
 				Server server = await EntitiesContext.Servers.Where((Server s) => s.ServerName == CurrentMachine).FirstOrDefaultAsync();
 				if (server == null)
@@ -123,7 +123,7 @@ namespace MftDbLib
 					newServer.CertFindType = 7;
 					newServer.CertMatchValue = "";
 					newServer.ClientId = "";
-					newServer.DateChecked = LandaRia.MELRADEXBase.DBDateZero;
+					newServer.DateChecked = LandaRia.SPIBase.DBDateZero;
 					newServer.DBReg1 = "";
 					newServer.DBReg2 = "";
 					newServer.DomainName = "";
@@ -175,7 +175,7 @@ namespace MftDbLib
 					by.AgentConfigId = Guid.NewGuid();
 					by.AgentId = server.ServerId;
 					by.BindingType = 2;
-					by.EncryptionType = (int)MELRADEXComConfigLib.ConnectionConfig.DefaultConfigEncryptionType;
+					by.EncryptionType = (int)SPIComConfigLib.ConnectionConfig.DefaultConfigEncryptionType;
 					by.Flags = 64;
 					by.PortNumber = 7033;
 					by.ListenAccessName = "";
@@ -277,12 +277,12 @@ namespace MftDbLib
 			{
 				// The error details are attached and the exception is rethrown, so the caller
 				// decides how to handle the failure.
-				MELRADEXBaseSource.MELRADEX_AssertErrAttach(kq, "", "");
+				SPIBaseSource.SPI_AssertErrAttach(kq, "", "");
 				throw;
 			}
 			finally
 			{
-				MELRADEXBaseSource.cMELRADEX.MELRADEXExit(melradexEnter);
+				SPIBaseSource.cSPI.SPIExit(spiEnter);
 			}
 		}
 	}

@@ -67,8 +67,8 @@ public partial class MftDb
         return DisplayableConnectionString;
     }
 
-    internal MELRADEXCryptoLib.MELRADEXCrypto cCrypto = new MELRADEXCryptoLib.MELRADEXCrypto(false);
-    private MELRADEXComConfigLib.MELRADEXComConfig m_clsMELRADEXComConfig = new MELRADEXComConfigLib.MELRADEXComConfig();
+    internal SPICryptoLib.SPICrypto cCrypto = new SPICryptoLib.SPICrypto(false);
+    private SPIComConfigLib.SPIComConfig m_clsSPIComConfig = new SPIComConfigLib.SPIComConfig();
     private bool IsSQLServer
     {
         get
@@ -87,17 +87,17 @@ public partial class MftDb
         int dwTraceId = 0;
         try
         {
-            dwTraceId = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".DisplayHelpTopic");
+            dwTraceId = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".DisplayHelpTopic");
             if (string.IsNullOrEmpty(HelpTopicId))
                 HelpTopicId = "1";
             // A help file in the UI language's folder is tried first. If it is missing, the
             // neutral MFT.chm in the app folder is used.
             var helpCulture = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
-            var HelpPath = MELRADEXBaseSource.AppPath + helpCulture + "\\MFT." + helpCulture + ".chm";
+            var HelpPath = SPIBaseSource.AppPath + helpCulture + "\\MFT." + helpCulture + ".chm";
             if (!File.Exists(HelpPath))
-                HelpPath = MELRADEXBaseSource.AppPath + "MFT.chm";
+                HelpPath = SPIBaseSource.AppPath + "MFT.chm";
             // This changes the current directory for the whole process, not just for this call.
-            Environment.CurrentDirectory = MELRADEXBaseSource.cMELRADEX.MELRADEX_GetDirFromPath(HelpPath, false);
+            Environment.CurrentDirectory = SPIBaseSource.cSPI.SPI_GetDirFromPath(HelpPath, false);
             System.Windows.Forms.Help.ShowHelp(new System.Windows.Forms.Form(), HelpPath, System.Windows.Forms.HelpNavigator.TopicId, HelpTopicId);
         }
         catch (Exception ex)
@@ -107,7 +107,7 @@ public partial class MftDb
         }
         finally
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(dwTraceId);
+            SPIBaseSource.cSPI.SPIExit(dwTraceId);
         }
     }
     private bool _IsHubService = false;
@@ -122,8 +122,8 @@ public partial class MftDb
             _DBProviderConnectionString = value;
             // The value is logged only in masked form, so credentials never reach the log from
             // here.
-            if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DBProviderConnectionString: " + DisplayableConnectionString(DBProviderConnectionString), true, true);
+            if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                SPIBaseSource.cSPI.cSPILog.InsertMsg("DBProviderConnectionString: " + DisplayableConnectionString(DBProviderConnectionString), true, true);
         }
     }
     public bool IsHubService
@@ -166,7 +166,7 @@ public partial class MftDb
         int dwTraceId = 0;
         try
         {
-            dwTraceId = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".RemoveDbMRU");
+            dwTraceId = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".RemoveDbMRU");
             // The item leaves the bound list first, so the UI updates even when no matching config
             // row is found.
             DbMRUList.Remove(MRUItemToDelete);
@@ -177,20 +177,20 @@ public partial class MftDb
             {
                 tDBConfigToDelete.Delete();
                 SaveMFTDbConfig();
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Removed MRU for " + MRUItemToDelete.SQLInstanceName + ", Database=" + MRUItemToDelete.DatabaseName, true, true);
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg("Removed MRU for " + MRUItemToDelete.SQLInstanceName + ", Database=" + MRUItemToDelete.DatabaseName, true, true);
             }
         }
         catch (Exception ex)
         {
             // The error is attached for tracing and then rethrown, so callers still see the
             // failure.
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
             throw;
         }
         finally
         {
-            MELRADEXBaseSource.cMELRADEX.MELRADEXExit(dwTraceId);
+            SPIBaseSource.cSPI.SPIExit(dwTraceId);
         }
     }
 
@@ -229,7 +229,7 @@ public partial class MftDb
         EntitiesContext = new MftEntities(_EntityConnectionString);
 
         // Add trace if SQLMftEntitiesContext detail level is entered
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & 65536) != 0)
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & 65536) != 0)
             EntitiesContext.Database.Log = TraceDBLog;
         EntitiesContext.Database.CommandTimeout = DefaultTimeout;
 
@@ -243,10 +243,10 @@ public partial class MftDb
 
         // This is a static setting, so each context creation overrides it for every context in the
         // process, not only for this one.
-        MELRADEXEntityHelperLib.MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+        SPIEntityHelperLib.SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Created MFTEntitiesContext. DbId=" + DbId.ToString("n0") + ", DefaultTimeout=" + DefaultTimeout.ToString("n0") + ", DeadlockPriority=" + DeadlockPriority.ToString("n0") + ", SuspendExecutionStrategy=" + SuspendExecutionStrategy + ", IsolationLevel=" + IsolationLevel, true, true);
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+            SPIBaseSource.cSPI.cSPILog.InsertMsg("Created MFTEntitiesContext. DbId=" + DbId.ToString("n0") + ", DefaultTimeout=" + DefaultTimeout.ToString("n0") + ", DeadlockPriority=" + DeadlockPriority.ToString("n0") + ", SuspendExecutionStrategy=" + SuspendExecutionStrategy + ", IsolationLevel=" + IsolationLevel, true, true);
         return EntitiesContext;
     }
 
@@ -273,7 +273,7 @@ public partial class MftDb
         EntitiesContext = new MFTEntitiesWrapper(_EntityConnectionString);
 
         // Add trace if SQLMftEntitiesContext detail level is entered
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive && (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.DetailLevel & 65536) != 0)
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & 65536) != 0)
             EntitiesContext.MFTEntities.Database.Log = TraceDBLog;
         EntitiesContext.MFTEntities.Database.CommandTimeout = DefaultTimeout;
 
@@ -282,10 +282,10 @@ public partial class MftDb
         if (IsolationLevel != IsolationLevel.ReadCommitted)
             SetIsolationLevel(IsolationLevel, EntitiesContext.MFTEntities);
 
-        MELRADEXEntityHelperLib.MELRADEXEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
+        SPIEntityHelperLib.SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
-        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("DbId=" + DbId.ToString("n0") + ", NumActiveContexts=" + MFTEntitiesWrapper.NumActiveContexts.ToString("n0") + ", DefaultTimeout=" + DefaultTimeout.ToString("n0") + ", DeadlockPriority=" + DeadlockPriority.ToString("n0") + ", SuspendExecutionStrategy=" + SuspendExecutionStrategy + ", IsolationLevel=" + IsolationLevel, true, true);
+        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+            SPIBaseSource.cSPI.cSPILog.InsertMsg("DbId=" + DbId.ToString("n0") + ", NumActiveContexts=" + MFTEntitiesWrapper.NumActiveContexts.ToString("n0") + ", DefaultTimeout=" + DefaultTimeout.ToString("n0") + ", DeadlockPriority=" + DeadlockPriority.ToString("n0") + ", SuspendExecutionStrategy=" + SuspendExecutionStrategy + ", IsolationLevel=" + IsolationLevel, true, true);
         return EntitiesContext;
     }
 
@@ -337,8 +337,8 @@ public partial class MftDb
             // session keeps its current level and no exception is raised.
             default:
                 {
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("IsolationLevel=" + IsolationLevel + " is unsupported. ", true, true);
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("IsolationLevel=" + IsolationLevel + " is unsupported. ", true, true);
                     break;
                 }
         }

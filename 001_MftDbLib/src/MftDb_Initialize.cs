@@ -7,11 +7,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using LandaRia;
 using SPIWPFLib;
-using MELRADEXEntityHelperLib;
-using MELRADEXComConfigLib;
-using MELRADEXCryptoLib;
-using MELRADEXStdEnumLib;
-using MELRADEXStdBaseWLib;
+using SPIEntityHelperLib;
+using SPIComConfigLib;
+using SPICryptoLib;
+using SPIStdEnumLib;
+using SPIStdBaseWLib;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using System.Threading;
@@ -43,22 +43,22 @@ namespace MftDbLib
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="clsMELRADEX">MELRADEXBaseW from initialization that is used to access subroutines in this class</param>
+        /// <param name="clsSPI">SPIBaseW from initialization that is used to access subroutines in this class</param>
         /// <param name="DBConnectionString">Database connection string to be used with new database</param>
-        public MftDb(LandaRia.MELRADEXBase clsMELRADEX, MELRADEXComConfigLib.MELRADEXComConfig clsMELRADEXComConfig, WPFTheme clsWPFThemes = null, string DBConnectionString = "")
+        public MftDb(LandaRia.SPIBase clsSPI, SPIComConfigLib.SPIComConfig clsSPIComConfig, WPFTheme clsWPFThemes = null, string DBConnectionString = "")
             : base()
         {
-            MELRADEXBaseSource.cMELRADEX = clsMELRADEX;
+            SPIBaseSource.cSPI = clsSPI;
 
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".New", MELRADEXBase.EnterExitTraceLevels.Module);
-                MELRADEXBaseSource.cMELRADEX.TraceDLLVersion();
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".New", SPIBase.EnterExitTraceLevels.Module);
+                SPIBaseSource.cSPI.TraceDLLVersion();
 
-                cCrypto = new MELRADEXCryptoLib.MELRADEXCrypto(MELRADEXBaseSource.cMELRADEX);
+                cCrypto = new SPICryptoLib.SPICrypto(SPIBaseSource.cSPI);
 
-                EntityHelper.SetMELRADEXCommon(clsMELRADEX);
+                EntityHelper.SetSPICommon(clsSPI);
 
                 g_WPFThemes = clsWPFThemes;
                 // A theme is created here only for interactive sessions; when running as a service
@@ -67,11 +67,11 @@ namespace MftDbLib
                 {
                     if (Environment.UserInteractive)
                     {
-                        g_WPFThemes = new WPFTheme(clsMELRADEX);
+                        g_WPFThemes = new WPFTheme(clsSPI);
                     }
                 }
 
-                m_clsMELRADEXComConfig = clsMELRADEXComConfig;
+                m_clsSPIComConfig = clsSPIComConfig;
 
                 // A null or empty connection string leaves the current connection string
                 // unchanged.
@@ -82,12 +82,12 @@ namespace MftDbLib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -102,7 +102,7 @@ namespace MftDbLib
             ControlValueGetRet = DefaultValue;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGet", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
 
                 // Each call opens its own short-lived context at ReadCommitted, so the value read
                 // is the last committed one and nothing is held between calls.
@@ -111,7 +111,7 @@ namespace MftDbLib
                     MftEntities EntitiesContext = Entities.MFTEntities;
 
                     ControlValueGetRet = EntityHelper.ExecuteLinqQuery(() =>
-                        (from i in EntitiesContext.MELRADEX_Controls
+                        (from i in EntitiesContext.SPI_Controls
                          where i.ItemName == ItemName
                          select i.StringValue).FirstOrDefault(), "ControlValueGet");
 
@@ -125,17 +125,17 @@ namespace MftDbLib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
             return ControlValueGetRet;
@@ -149,14 +149,14 @@ namespace MftDbLib
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueSet", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueSet", SPIBase.EnterExitTraceLevels.Module);
 
                 using (MFTEntitiesWrapper Entities = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities EntitiesContext = Entities.MFTEntities;
 
-                    MELRADEX_Control ControlItem = EntityHelper.ExecuteLinqQuery(() =>
-                      (from i in EntitiesContext.MELRADEX_Controls
+                    SPI_Control ControlItem = EntityHelper.ExecuteLinqQuery(() =>
+                      (from i in EntitiesContext.SPI_Controls
                        where i.ItemName == ItemName
                        select i).FirstOrDefault(),
                        "ControlItem");
@@ -164,33 +164,33 @@ namespace MftDbLib
                     // stored in one row at most as long as all writes come through here.
                     if (ControlItem == null)
                     {
-                        ControlItem = new MELRADEX_Control() { ItemName = ItemName };
-                        EntitiesContext.MELRADEX_Controls.Add(ControlItem);
+                        ControlItem = new SPI_Control() { ItemName = ItemName };
+                        EntitiesContext.SPI_Controls.Add(ControlItem);
                     }
                     ControlItem.AlterHubId = HubId;
                     // A null value is stored as an empty string, which ControlValueGet(string,
                     // string) then reads back as its default.
                     ControlItem.StringValue = NewValue ?? "";
                     ControlItem.AlterDate = DateTime.UtcNow;
-                    ControlItem.AlterUser = MELRADEXBaseW.UserAndMachineNames;
+                    ControlItem.AlterUser = SPIBaseW.UserAndMachineNames;
 
                     // The change is committed before the context is disposed, so the value is in
                     // the database once this method returns.
                     SaveChanges(EntitiesContext);
                 }
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} saved in the database as {1}", ItemName, NewValue ?? ""), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} saved in the database as {1}", ItemName, NewValue ?? ""), true, true);
                 }
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -205,14 +205,14 @@ namespace MftDbLib
             ControlValueGetRet = DefaultValue;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGet", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
 
                 using (MFTEntitiesWrapper Entities = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities EntitiesContext = Entities.MFTEntities;
 
-                    MELRADEX_Control DBValue = EntityHelper.ExecuteLinqQuery(() =>
-                      (from i in EntitiesContext.MELRADEX_Controls
+                    SPI_Control DBValue = EntityHelper.ExecuteLinqQuery(() =>
+                      (from i in EntitiesContext.SPI_Controls
                        where i.ItemName == ItemName
                        select i).AsNoTracking().FirstOrDefault(),
                        "DBValue");
@@ -232,17 +232,17 @@ namespace MftDbLib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1:n0}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1:n0}", ItemName, ControlValueGetRet), true, true);
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
             return ControlValueGetRet;
@@ -259,14 +259,14 @@ namespace MftDbLib
             ControlValueGetRet = DefaultValue;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".ControlValueGet", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
 
                 using (MFTEntitiesWrapper Entities = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
                     MftEntities EntitiesContext = Entities.MFTEntities;
 
-                    MELRADEX_Control DBValue = EntityHelper.ExecuteLinqQuery(() =>
-                      (from i in EntitiesContext.MELRADEX_Controls
+                    SPI_Control DBValue = EntityHelper.ExecuteLinqQuery(() =>
+                      (from i in EntitiesContext.SPI_Controls
                        where i.ItemName == ItemName
                        select i).AsNoTracking().FirstOrDefault(),
                        "DBValue");
@@ -283,17 +283,17 @@ namespace MftDbLib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
                 }
 
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
             return ControlValueGetRet;
@@ -310,7 +310,7 @@ namespace MftDbLib
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".CreateNewDatabaseAsync", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".CreateNewDatabaseAsync", SPIBase.EnterExitTraceLevels.Module);
 
                 // The database guid is cleared at the start so that no guid from an earlier
                 // database carries over to the one being created.
@@ -424,14 +424,14 @@ namespace MftDbLib
                             // is written, so an existing database is never overwritten.
                             if (Convert.ToInt32(aCommand.ExecuteScalar()) > 0)
                             {
-                                throw new MELRADEXException(MELRADEXBaseSource.cMELRADEX, null, 0, string.Format("The database ({0}, {1}) contains user tables and cannot be used. ", SQLInstanceName, DatabaseName));
+                                throw new SPIException(SPIBaseSource.cSPI, null, 0, string.Format("The database ({0}, {1}) contains user tables and cannot be used. ", SQLInstanceName, DatabaseName));
                             }
                         }
                     }
 
-                    if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                     {
-                        MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Creating tables and schema for connection: " + DisplayableConnectionString(DBProviderConnectionString), true, true);
+                        SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating tables and schema for connection: " + DisplayableConnectionString(DBProviderConnectionString), true, true);
                     }
 
                     // Initialize(true) forces the Entity Framework initializer to run even if it
@@ -448,9 +448,9 @@ namespace MftDbLib
 
                         SQLconn.Open();  // This is a blank database; the command should be valid
 
-                        if (MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
-                            MELRADEXBaseSource.cMELRADEX.cMELRADEXLog.InsertMsg("Creating tables:" + Environment.NewLine + createTablesScript, true, true);
+                            SPIBaseSource.cSPI.cSPILog.InsertMsg("Creating tables:" + Environment.NewLine + createTablesScript, true, true);
                         }
 
                         using (SqlCommand SQLCmd = new SqlCommand(createTablesScript, SQLconn))
@@ -466,7 +466,7 @@ namespace MftDbLib
                     var tempValue = new DesktopFolder()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         DesktopFolderId = Guid.Empty,
                         Flags = 1,
                         FolderName = "(Dummy)",
@@ -480,7 +480,7 @@ namespace MftDbLib
                     var tempRuleSet = new RuleSet()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         DesktopFolderId = Guid.Empty,
                         RuleSetDesc = "",
                         RuleSetName = "(Dummy)",
@@ -493,7 +493,7 @@ namespace MftDbLib
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 0,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         FolderDescription = "",
                         FolderName = "(Dummy)",
                         Flags = 0,
@@ -512,11 +512,11 @@ namespace MftDbLib
                         AgentTracePath = "",
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 0,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         CertFindType = 7,
                         CertMatchValue = "",
                         ClientId = "",
-                        DateChecked = MELRADEXBase.DBDateZero,
+                        DateChecked = SPIBase.DBDateZero,
                         DBReg1 = "",
                         DBReg2 = "",
                         DomainName = "",
@@ -554,7 +554,7 @@ namespace MftDbLib
                     {
                         AgentId = 0,
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         VolumeId = 0,
                         VolumeName = "(Dummy)",
                         VolumePath = ""
@@ -565,7 +565,7 @@ namespace MftDbLib
                     var ftpProfile = new FtpProfile()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         CertificateHash = "",
                         CertificatePassword = "",
                         CertificatePath = "",
@@ -589,7 +589,7 @@ namespace MftDbLib
                     var tempArchiveRuleSet = new ArchiveRule()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         ArchiveRuleId = Guid.Empty,
                         ArchiveRuleName = "(Dummy)"
                     };
@@ -601,19 +601,19 @@ namespace MftDbLib
                     var tempValues = new RootPath()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         AltRootPath = "",
                         BackupRootPathId = System.Guid.Empty,
                         FileId = 0,
                         FtpRegister1 = "",
                         FtpRegister2 = "",
                         IsBackupRoot = false,
-                        LastBackupPurgeDate = MELRADEXBase.DBDateZero,
-                        LastRootScanDate = MELRADEXBase.DBDateZero,
+                        LastBackupPurgeDate = SPIBase.DBDateZero,
+                        LastRootScanDate = SPIBase.DBDateZero,
                         LastRootScanDuration = 0,
                         LastRootScanNumFiles = 0,
                         LastRootScanNumFolders = 0,
-                        LastStopped = MELRADEXBase.DBDateZero,
+                        LastStopped = SPIBase.DBDateZero,
                         Path = "(Dummy)",
                         RootGroupId = 0,
                         RootPathId = System.Guid.Empty,
@@ -628,7 +628,7 @@ namespace MftDbLib
                     var aGrp = new DesktopFolder()
                     {
                         AlterDate = DateTime.UtcNow,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         DesktopFolderId = Guid.NewGuid(),
                         Flags = 1,
                         FolderName = "(Default Group)",
@@ -645,7 +645,7 @@ namespace MftDbLib
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 1,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         Flags = 0,
                         IntervalSetId = MFTEnums.AlwaysOnIntervalId,
                         IntervalSetName = "Always On"
@@ -657,7 +657,7 @@ namespace MftDbLib
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 1,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         EndTime = 0.0f,
                         Flags = 0,
                         IntervalId = Guid.NewGuid(),
@@ -681,17 +681,17 @@ namespace MftDbLib
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 1,
-                        AlterUser = MELRADEXBaseW.UserAndMachineNames,
+                        AlterUser = SPIBaseW.UserAndMachineNames,
                         Description = "",
                         FilterFileSize = 0.0f,
                         Flags = 8,
                         LocalScriptOnFinish = "",
-                        LocalScriptOnFinishMaxError = Convert.ToInt16(MELRADEXBase.EventSeverity.Warn),
+                        LocalScriptOnFinishMaxError = Convert.ToInt16(SPIBase.EventSeverity.Warn),
                         LocalScriptOnStart = "",
                         LocalScriptWait = 0,
                         Recurrence = "",
                         RemoteScriptOnFinish = "",
-                        RemoteScriptOnFinishMaxError = Convert.ToInt16(MELRADEXBase.EventSeverity.Warn),
+                        RemoteScriptOnFinishMaxError = Convert.ToInt16(SPIBase.EventSeverity.Warn),
                         RemoteScriptOnStart = "",
                         RemoteScriptWait = 0,
                         Repeat = 0,
@@ -722,7 +722,7 @@ namespace MftDbLib
                     // DBInitialize.sql is read from the application folder; if the file is
                     // missing, ReadAllText throws and the method ends with the database only
                     // partly seeded.
-                    var SQL = System.IO.File.ReadAllText(MELRADEXBaseSource.cMELRADEX.MELRADEX_GetAppPath() + "DBInitialize.sql");
+                    var SQL = System.IO.File.ReadAllText(SPIBaseSource.cSPI.SPI_GetAppPath() + "DBInitialize.sql");
                     await ExecuteSQLScriptAsync(SQL, EntitiesContext);
 
                     // The hub id is set after the schema script runs and before the default
@@ -736,11 +736,11 @@ namespace MftDbLib
                 // disposed.
                 ControlValueSet("MftDBVersion", CurrentMftDbVersion);
                 ControlValueSet("DatabaseGuid", System.Guid.NewGuid());
-                ControlValueSet("ProductName", MELRADEXBaseSource.cMELRADEX.ProductName);
+                ControlValueSet("ProductName", SPIBaseSource.cSPI.ProductName);
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
@@ -748,7 +748,7 @@ namespace MftDbLib
                 // The connection string is cleared on success and on failure, so this object never
                 // keeps pointing at the database it was creating.
                 DBProviderConnectionString = "";
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
 
@@ -760,7 +760,7 @@ namespace MftDbLib
             int RoutineIdx = 0;
             try
             {
-                RoutineIdx = MELRADEXBaseSource.cMELRADEX.MELRADEXEnter(ModuleName + ".EnableMultipleHubs", MELRADEXBase.EnterExitTraceLevels.Module);
+                RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".EnableMultipleHubs", SPIBase.EnterExitTraceLevels.Module);
 
                 using (MFTEntitiesWrapper Entities = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
@@ -812,12 +812,12 @@ namespace MftDbLib
             }
             catch (Exception ex)
             {
-                MELRADEXBaseSource.MELRADEX_AssertErrAttach(ex);
+                SPIBaseSource.SPI_AssertErrAttach(ex);
                 throw;
             }
             finally
             {
-                MELRADEXBaseSource.cMELRADEX.MELRADEXExit(RoutineIdx);
+                SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
         }
     }

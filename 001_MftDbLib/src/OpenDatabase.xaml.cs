@@ -8,12 +8,12 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography.X509Certificates;
 using System.Timers;
 
-using MELRADEXBaseSource;
-using MELRADEXCryptoLib;
-using MELRADEXEntityHelperLib;
+using static SPIBaseSource;
+using SPICryptoLib;
+using SPIEntityHelperLib;
 using LandaRia;
-using MELRADEXStdBaseWLib;
-using MELRADEXStdEnumLib;
+using SPIStdBaseWLib;
+using SPIStdEnumLib;
 using SPIWPFLib;
 
 namespace MftDbLib
@@ -65,7 +65,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.OpenOrCreateDatabase", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.OpenOrCreateDatabase", SPIBase.EnterExitTraceLevels.Minor );
             // m_MftDb must be assigned before DataContext, because binding DbMRUList reads m_MftDb
             // right away.
             m_MftDb = MftDb;
@@ -86,7 +86,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
          return ConfigRow;
       }
@@ -115,9 +115,9 @@ namespace MftDbLib
             if( value != m_BusyTaskMessage )
             {
                m_BusyTaskMessage = value;
-               if( cMELRADEX.cMELRADEXLog.LogIsActive )
+               if( cSPI.cSPILog.LogIsActive )
                {
-                  cMELRADEX.cMELRADEXLog.InsertMsg( "BusyTaskMessage=" + m_BusyTaskMessage, checkForDups: true, guardInsert: true );
+                  cSPI.cSPILog.InsertMsg( "BusyTaskMessage=" + m_BusyTaskMessage, checkForDups: true, guardInsert: true );
                }
                // A null or empty message means not busy.
                bool IsBusy = ( m_BusyTaskMessage ?? string.Empty ).Length > 0;
@@ -129,7 +129,7 @@ namespace MftDbLib
                   BusyProgressMessage = "";
                   if( IsBusy )
                   {
-                     m_BusyStartTime = MELRADEXBase.DBDateZero;
+                     m_BusyStartTime = SPIBase.DBDateZero;
                   }
                   else
                   {
@@ -157,11 +157,11 @@ namespace MftDbLib
          {
             if( m_BusyProgressMessage != value )
             {
-               if( cMELRADEX.cMELRADEXLog.LogIsActive )
+               if( cSPI.cSPILog.LogIsActive )
                {
                   if( (value ?? string.Empty).Length > 0 )
                   {
-                     cMELRADEX.cMELRADEXLog.InsertMsg( "BusyProgressMessage=" + value, checkForDups: true, guardInsert: true );
+                     cSPI.cSPILog.InsertMsg( "BusyProgressMessage=" + value, checkForDups: true, guardInsert: true );
                   }
                }
                m_BusyProgressMessage = value;
@@ -194,11 +194,11 @@ namespace MftDbLib
          {
             if( m_BusyProgressNoWrap != value )
             {
-               if( cMELRADEX.cMELRADEXLog.LogIsActive )
+               if( cSPI.cSPILog.LogIsActive )
                {
                   if( (value ?? string.Empty).Length > 0 )
                   {
-                     cMELRADEX.cMELRADEXLog.InsertMsg( "BusyProgressNoWrap=" + value, checkForDups: true, guardInsert: true );
+                     cSPI.cSPILog.InsertMsg( "BusyProgressNoWrap=" + value, checkForDups: true, guardInsert: true );
                   }
                }
                m_BusyProgressNoWrap = value;
@@ -256,7 +256,7 @@ namespace MftDbLib
          get { return m_BusyCancelRequested; }
       }
       private bool m_BusyCancelRequested = false;
-      private DateTime m_BusyStartTime = MELRADEXBase.DBDateZero;
+      private DateTime m_BusyStartTime = SPIBase.DBDateZero;
 
       /// <summary>
       /// Returns Elapsed nn:nn:nn
@@ -266,7 +266,7 @@ namespace MftDbLib
          get
          {
             // Empty while m_BusyStartTime is not later than DBDateZero.
-            return m_BusyStartTime > MELRADEXBase.DBDateZero ? $"Elapsed {MELRADEXBase.RoundSeconds( DateTime.UtcNow - m_BusyStartTime, 1 )}" : "";
+            return m_BusyStartTime > SPIBase.DBDateZero ? $"Elapsed {SPIBase.RoundSeconds( DateTime.UtcNow - m_BusyStartTime, 1 )}" : "";
          }
       }
       #endregion
@@ -372,7 +372,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdCreate_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdCreate_Click", SPIBase.EnterExitTraceLevels.Minor );
             m_CreatingDB = true;
             m_InitDb = false;
             txtDbName.Text = "";
@@ -393,7 +393,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -403,7 +403,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdInit_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdInit_Click", SPIBase.EnterExitTraceLevels.Minor );
             m_CreatingDB = false;
             m_InitDb = true;
             txtDbName.Text = "";
@@ -423,7 +423,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -433,7 +433,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.Cancel_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.Cancel_Click", SPIBase.EnterExitTraceLevels.Minor );
             // The caller receives null after a cancel.
             m_ConfigToReturn = null;
             DialogResult = false;
@@ -445,7 +445,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -455,7 +455,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdBack_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdBack_Click", SPIBase.EnterExitTraceLevels.Minor );
             // Going back discards credentials set for the abandoned entry.
             m_Register1 = "";
             m_Register2 = "";
@@ -471,7 +471,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -481,7 +481,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.OpenDatabase_Loaded", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.OpenDatabase_Loaded", SPIBase.EnterExitTraceLevels.Minor );
             MftDb.g_WPFThemes.SetWindowToTheme( this );
             panelSelectList.Visibility = Visibility.Visible;
             panelOpen.Visibility = Visibility.Collapsed;
@@ -497,7 +497,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -507,7 +507,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.comboDatabases_SelectionChanged", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.comboDatabases_SelectionChanged", SPIBase.EnterExitTraceLevels.Minor );
             // Selection is cleared to -1, for instance when the list is reset, so there is nothing
             // to look up.
             if( comboDatabases.SelectedIndex == -1 )
@@ -543,7 +543,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -553,7 +553,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdOpenOther_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdOpenOther_Click", SPIBase.EnterExitTraceLevels.Minor );
             m_CreatingDB = false;
             m_InitDb = false;
             txtDbName.Text = "";
@@ -573,7 +573,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -583,7 +583,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdContinue_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdContinue_Click", SPIBase.EnterExitTraceLevels.Minor );
             // Trim once and write back, so validation and the stored record use the same text.
             txtDbName.Text = ( txtDbName.Text ?? string.Empty ).Trim( ' ' );
             txtDBPath.Text = ( txtDBPath.Text ?? string.Empty ).Trim( ' ' );
@@ -622,7 +622,7 @@ namespace MftDbLib
             {
                // Needs at least three characters and a drive colon. For example C:\Data\Hub.mdf
                // passes, while a UNC path such as \\srv\share\Hub.mdf fails.
-               if( (txtDBPath.Text ?? string.Empty ).Length < 3 || MELRADEXBase.Mid( txtDBPath.Text, 2, 1 ) != @":")
+               if( (txtDBPath.Text ?? string.Empty ).Length < 3 || SPIBase.Mid( txtDBPath.Text, 2, 1 ) != @":")
                {
                   MftDb.g_WPFThemes.DisplayAlert( "You must specify a new database path that is a local drive path to the SQL Server. ", this );
                   txtDBPath.Focus();
@@ -661,7 +661,7 @@ namespace MftDbLib
                string UserSql = null;
                // m_Register4 comes back from CredentialsWindow by ref in cmdCredentials_Click and
                // is translated before being passed as UserSql.
-               UserSql = MELRADEXCrypto.Symmetric.TranslateFrom( m_Register4, EncodeTypes.encodeAscii );
+               UserSql = SPICrypto.Symmetric.TranslateFrom( m_Register4, EncodeTypes.encodeAscii );
                AgentCredentialsWindow dw = new AgentCredentialsWindow();
                dw.Owner = this;
                string AgentAccount = "";
@@ -690,7 +690,7 @@ namespace MftDbLib
             // Runs on every exit, including early validation returns, so the busy overlay never
             // stays up.
             BusyTaskMessage = "";
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -705,7 +705,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdCredentials_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdCredentials_Click", SPIBase.EnterExitTraceLevels.Minor );
             // Writing trimmed text back raises TextChanged, which re-runs EnableControls.
             txtServerName.Text = ( txtServerName.Text ?? string.Empty ).Trim( ' ' );
             if( ( txtServerName.Text ?? string.Empty ).Length == 0 )
@@ -786,7 +786,7 @@ namespace MftDbLib
             // Runs even on early return, because the trimmed text boxes may change whether
             // Continue is allowed.
             EnableControls();
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
       #endregion
@@ -799,7 +799,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.UpdateConfigRecord", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.UpdateConfigRecord", SPIBase.EnterExitTraceLevels.Minor );
             // Set by a failed create or initialize, so no record is written for a database that
             // may not exist.
             if( m_BusyCancelRequested )
@@ -877,9 +877,9 @@ namespace MftDbLib
                      { // then we have a valid ThisComputerId
                         drFound.HubName = eServer.ServerName;
                         drFound.HubId = eServer.HubId;
-                        if( cMELRADEX.cMELRADEXLog.LogIsActive )
+                        if( cSPI.cSPILog.LogIsActive )
                         {
-                           cMELRADEX.cMELRADEXLog.InsertMsg( string.Format( "HubId set to {0:n0}", drFound.HubId ), checkForDups: true, guardInsert: true );
+                           cSPI.cSPILog.InsertMsg( string.Format( "HubId set to {0:n0}", drFound.HubId ), checkForDups: true, guardInsert: true );
                         }
                      }
                      else // otherwise unable to do so until back online.
@@ -945,12 +945,12 @@ namespace MftDbLib
          catch(Exception exc)
          {
             // Rethrown so that cmdContinue_Click reports the failure and keeps the dialog open.
-            MELRADEXBaseSource.MELRADEX_AssertErrAttach( exc );
+            SPIBaseSource.SPI_AssertErrAttach( exc );
             throw;
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
 
@@ -968,7 +968,7 @@ namespace MftDbLib
 
          try
          {
-            RoutineIdx = cMELRADEX.MELRADEXEnter( "OpenDatabase.cmdRemove_Click", MELRADEXBase.EnterExitTraceLevels.Minor );
+            RoutineIdx = cSPI.SPIEnter( "OpenDatabase.cmdRemove_Click", SPIBase.EnterExitTraceLevels.Minor );
             txtServerName.Text = ( txtServerName.Text ?? string.Empty ).Trim( ' ' );
             if( ( txtServerName.Text ?? string.Empty ).Length == 0 )
             {
@@ -1020,7 +1020,7 @@ namespace MftDbLib
          }
          finally
          {
-            cMELRADEX.MELRADEXExit( RoutineIdx );
+            cSPI.SPIExit( RoutineIdx );
          }
       }
       #endregion

@@ -5,7 +5,7 @@ using System.Text;
 namespace MftDbLib
 {
 	// ============================================================
-	public class RulePath : LandaRia.IIdentifier<(Guid RuleId, Guid RootPathId)>
+	public class RulePath : IIdentifier<(Guid RuleId, Guid RootPathId)>
 	{
 		public Guid RuleId { get; set; }
 
@@ -23,7 +23,7 @@ namespace MftDbLib
 
 		public virtual RootPath RootPath { get; set; }
 
-		(Guid RuleId, Guid RootPathId) LandaRia.IIdentifier<(Guid RuleId, Guid RootPathId)>.Id
+		(Guid RuleId, Guid RootPathId) IIdentifier<(Guid RuleId, Guid RootPathId)>.Id
 		{
 			// The explicit identifier is the (RuleId, RootPathId) pair, so two RulePath records
 			// with equal ids must match on both Guids.

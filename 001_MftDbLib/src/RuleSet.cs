@@ -6,7 +6,7 @@ using SPIStdEnumLib;
 
 namespace MftDbLib
 {
-	public class RuleSet : LandaRia.IIdentifier<Guid>
+	public class RuleSet : IIdentifier<Guid>
 	{
 		/// <summary>
 		/// Every navigation collection starts empty rather than null, so callers may add to or

@@ -5,7 +5,7 @@ using SPIStdEnumLib;
 
 namespace MftDbLib
 {
-	public class Schedule : LandaRia.IIdentifier<System.Guid>
+	public class Schedule : IIdentifier<System.Guid>
 	{
 		public System.Guid ScheduleId { get; set; }
 
@@ -65,7 +65,7 @@ namespace MftDbLib
 		/// The identifier is implemented explicitly, so Id is reachable only through the interface
 		/// and reads and writes ScheduleId.
 		/// </summary>
-		System.Guid LandaRia.IIdentifier<System.Guid>.Id { get { return ScheduleId; } set { ScheduleId = value; } }
+		System.Guid IIdentifier<System.Guid>.Id { get { return ScheduleId; } set { ScheduleId = value; } }
 
 		// ============================================================
 		public override System.String ToString()

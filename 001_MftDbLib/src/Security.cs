@@ -5,7 +5,7 @@ using SPIStdEnumLib;
 
 namespace MftDbLib
 {
-	public class Security : LandaRia.IIdentifier<Guid>
+	public class Security : IIdentifier<Guid>
 	{
 		public Guid SecurityId { get; set; }
 
@@ -45,7 +45,7 @@ namespace MftDbLib
 		/// The identifier is implemented explicitly, so Id is reachable only through the interface
 		/// and reads and writes SecurityId.
 		/// </summary>
-		Guid LandaRia.IIdentifier<Guid>.Id { get { return SecurityId; } set { SecurityId = value; } }
+		Guid IIdentifier<Guid>.Id { get { return SecurityId; } set { SecurityId = value; } }
 
 		// ============================================================
 		public override System.String ToString()

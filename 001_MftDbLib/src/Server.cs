@@ -57,7 +57,7 @@ namespace MftDbLib
 	[ProtoPartialMember(42, "MaxBlockSizeK")]
 	[ProtoPartialMember(43, "ServerFolderId")]
 	[ProtoPartialMember(44, "TimeoutSeconds")]
-	public class Server : LandaRia.IIdentifier<int>
+	public class Server : IIdentifier<int>
 	{
 		// The navigation collections start empty rather than null, so callers may add to them on a
 		// newly constructed Server.
@@ -185,7 +185,7 @@ namespace MftDbLib
 
 		// The identifier is implemented explicitly, so Id is reachable only through the interface
 		// and reads and writes ServerId.
-		int LandaRia.IIdentifier<int>.Id { get { return ServerId; } set { ServerId = value; } }
+		int IIdentifier<int>.Id { get { return ServerId; } set { ServerId = value; } }
 
 		// This builds a display label from StorageType. A StorageType with no matching case,
 		// including any value not listed, falls to the default label.

@@ -6,7 +6,7 @@ using ProtoBuf;
 
 namespace MftDbLib
 {
-	public class ServerFolder : LandaRia.IIdentifier<Guid>
+	public class ServerFolder : IIdentifier<Guid>
 	{
 		/// <summary>
 		/// The Servers collection starts empty rather than null.
@@ -40,7 +40,7 @@ namespace MftDbLib
 		/// The identifier is implemented explicitly, so Id is reachable only through the interface
 		/// and reads and writes ServerFolderId.
 		/// </summary>
-		Guid LandaRia.IIdentifier<Guid>.Id { get { return ServerFolderId; } set { ServerFolderId = value; } }
+		Guid IIdentifier<Guid>.Id { get { return ServerFolderId; } set { ServerFolderId = value; } }
 
 		// ============================================================
 		public override System.String ToString()

@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using MELRADEXBaseSource;
+using static SPIBaseSource;
 namespace LandaRia
 {
     /// <summary>
@@ -201,16 +201,16 @@ namespace LandaRia
             if (m_ThrottleReadLocks.CurrentCount == 0)
             {
                 Stopwatch w = Stopwatch.StartNew();
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting on MaxLocks for {LockName}-{m_LockId:n0}");
+                    cSPI.cSPILog.InsertMsg($"Waiting on MaxLocks for {LockName}-{m_LockId:n0}");
                 }
 
                 m_ThrottleReadLocks.Wait();
                 w.Stop();
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"MaxLocks wait for {LockName}-{m_LockId:n0}, Duration={MELRADEXBase.FormatDuration(w.Elapsed.TotalMilliseconds)}, m_MaxReadLocks={m_MaxReadLocks:n0}, CurrentCount={m_ThrottleReadLocks.CurrentCount:n0}");
+                    cSPI.cSPILog.InsertMsg($"MaxLocks wait for {LockName}-{m_LockId:n0}, Duration={SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds)}, m_MaxReadLocks={m_MaxReadLocks:n0}, CurrentCount={m_ThrottleReadLocks.CurrentCount:n0}");
                 }
             }
             else
@@ -233,9 +233,9 @@ namespace LandaRia
                 {
                     if (m_LockObject.IsWriteLockHeld == false && m_LockObject.IsUpgradeableReadLockHeld == false)
                     {
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                            cSPI.cSPILog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                         }
                         w = Stopwatch.StartNew();
                         waitTask = new WaitTaskInfo() { WaitEvent = new ManualResetEvent(false), IsWriteLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
@@ -249,9 +249,9 @@ namespace LandaRia
                     else if (m_LockObject.TryEnterWriteLock(0) == false)
                     {
                         // Need to wait for the lock
-                        if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                        if (cSPI.cSPILog.LogIsActive)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                            cSPI.cSPILog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                         }
                         w = Stopwatch.StartNew();
                         waitTask = new WaitTaskInfo() { WaitEvent = new ManualResetEvent(false), IsWriteLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
@@ -262,9 +262,9 @@ namespace LandaRia
                 else if (m_LockObject.TryEnterWriteLock(0) == false)
                 {
                     // Need to wait for the lock
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                        cSPI.cSPILog.InsertMsg($"Waiting for WriteLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo() { WaitEvent = new ManualResetEvent(false), IsWriteLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
@@ -287,12 +287,12 @@ namespace LandaRia
 
             IncrementLockCount();
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
                 // Wait occurred or TraceWriteLocks is turned on so log the lock
                 if (TraceWriteLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"EnterWriteLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : MELRADEXBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                    cSPI.cSPILog.InsertMsg($"EnterWriteLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                 }
             }
         }
@@ -308,9 +308,9 @@ namespace LandaRia
                 // upgradeable request cannot pass them.
                 if ((m_WaitingTasks.Count > 0 || m_LockObject.WaitingWriteCount > 0) && m_LockObject.IsUpgradeableReadLockHeld == false && m_LockObject.IsWriteLockHeld == false)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for UpgradeableReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                        cSPI.cSPILog.InsertMsg($"Waiting for UpgradeableReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo() { WaitEvent = new ManualResetEvent(false), IsUpgradeableLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
@@ -320,7 +320,7 @@ namespace LandaRia
                 else if (m_LockObject.TryEnterUpgradeableReadLock(0) == false)
                 {
                     // Need to wait for the lock
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for UpgradeableReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                    cSPI.cSPILog.InsertMsg($"Waiting for UpgradeableReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     w = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo() { WaitEvent = new ManualResetEvent(false), IsUpgradeableLock = true, ManagedThreadId = Thread.CurrentThread.ManagedThreadId };
                     waitTask.WaitListNode = m_WaitingTasks.AddLast(waitTask);
@@ -339,12 +339,12 @@ namespace LandaRia
 
             IncrementLockCount();
 
-            if (cMELRADEX.cMELRADEXLog.LogIsActive)
+            if (cSPI.cSPILog.LogIsActive)
             {
                 // Wait occurred or TraceWriteLocks is turned on so log the lock
                 if (TraceWriteLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"EnterUpgradeableReadLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : MELRADEXBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                    cSPI.cSPILog.InsertMsg($"EnterUpgradeableReadLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                 }
             }
         }
@@ -361,9 +361,9 @@ namespace LandaRia
                 // Check for recursive lock, we don't limit those
                 if ((m_WaitingTasks.Count > 0 || m_LockObject.WaitingWriteCount > 0) && m_LockObject.IsReadLockHeld == false && m_LockObject.IsUpgradeableReadLockHeld == false && m_LockObject.IsWriteLockHeld == false)
                 {
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                        cSPI.cSPILog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo() { WaitEvent = default, ManagedThreadId = 0 };
@@ -383,9 +383,9 @@ namespace LandaRia
                 else if (m_LockObject.TryEnterReadLock(0) == false)
                 {
                     // Need to wait for the lock
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
+                        cSPI.cSPILog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
                     waitTask = new WaitTaskInfo() { WaitEvent = default, ManagedThreadId = 0 };
@@ -411,9 +411,9 @@ namespace LandaRia
 
             if (TraceReadLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
             {
-                if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                if (cSPI.cSPILog.LogIsActive)
                 {
-                    cMELRADEX.cMELRADEXLog.InsertMsg($"EnterReadLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : MELRADEXBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                    cSPI.cSPILog.InsertMsg($"EnterReadLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                 }
             }
         }
@@ -432,16 +432,16 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive & TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive & TraceWriteLocks)
                 {
                     if (m_LockObject.RecursiveWriteCount <= 1)
                     {
                         m_LockStopwatch.Stop();
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitWriteLock {LockName}-{m_LockId:n0}, LockDuration={MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitWriteLock {LockName}-{m_LockId:n0}, LockDuration={SPIBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}");
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitWriteLock {LockName}-{m_LockId:n0}, m_NumActiveLocks={m_NumActiveLocks:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitWriteLock {LockName}-{m_LockId:n0}, m_NumActiveLocks={m_NumActiveLocks:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}");
                     }
                 }
 
@@ -470,16 +470,16 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive & TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive & TraceWriteLocks)
                 {
                     if (m_LockObject.RecursiveUpgradeCount <= 1)
                     {
                         m_LockStopwatch.Stop();
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitUpgradeableReadLock {LockName}-{m_LockId:n0}, LockDuration={MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitUpgradeableReadLock {LockName}-{m_LockId:n0}, LockDuration={SPIBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitUpgradeableReadLock {LockName}-{m_LockId:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitUpgradeableReadLock {LockName}-{m_LockId:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
                     }
                 }
 
@@ -512,16 +512,16 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cMELRADEX.cMELRADEXLog.LogIsActive & TraceReadLocks)
+                if (cSPI.cSPILog.LogIsActive & TraceReadLocks)
                 {
                     if (m_LockObject.RecursiveReadCount <= 1)
                     {
                         m_LockStopwatch.Stop();
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitReadLock {LockName}-{m_LockId:n0}, LockDuration={MELRADEXBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitReadLock {LockName}-{m_LockId:n0}, LockDuration={SPIBase.FormatDuration(m_LockStopwatch.Elapsed)}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
                     }
                     else
                     {
-                        cMELRADEX.cMELRADEXLog.InsertMsg($"ExitReadLock {LockName}-{m_LockId:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
+                        cSPI.cSPILog.InsertMsg($"ExitReadLock {LockName}-{m_LockId:n0}, WaitingReadCount={m_LockObject.WaitingReadCount:n0}, WaitingUpgradeCount={m_LockObject.WaitingUpgradeCount:n0}, WaitingWriteCount={m_LockObject.WaitingWriteCount:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}" + Environment.NewLine + $"    m_WaitingTasks.Count={m_WaitingTasks.Count:n0}, CurrentReadCount={m_LockObject.CurrentReadCount:n0}, m_ReadEventInWaitingTasks={m_ReadEventInWaitingTasks}, m_NumActiveLocks={m_NumActiveLocks:n0}");
                     }
                 }
 
@@ -559,11 +559,11 @@ namespace LandaRia
             string ret;
             if (DisplayCaller)
             {
-                ret = ", " + MELRADEXBase.StackFrame(true, 3);
+                ret = ", " + SPIBase.StackFrame(true, 3);
 
                 if (ret.Contains("MELRADEXReaderWriterWait"))
                 {
-                    ret = ", " + MELRADEXBase.StackFrame(true, 4);
+                    ret = ", " + SPIBase.StackFrame(true, 4);
                 }
             }
             else
@@ -702,19 +702,19 @@ namespace LandaRia
                     }
 
                     // Debugging info
-                    if (cMELRADEX.cMELRADEXLog.LogIsActive)
+                    if (cSPI.cSPILog.LogIsActive)
                     {
                         if (waitTask.WaitEvent is null)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Read, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Read, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                         else if (waitTask.IsWriteLock)
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Write, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Write, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                         else
                         {
-                            cMELRADEX.cMELRADEXLog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Upgradeable, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Upgradeable, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                     }
 

@@ -1,5 +1,5 @@
 using System;
-using MELRADEXBaseSource;
+using static SPIBaseSource;
 namespace LandaRia
 {
     /// <summary>
@@ -19,12 +19,12 @@ namespace LandaRia
             Write
         }
 
-        private MELRADEXFifoLock m_MELRADEXLock;
+        private MELRADEXFifoLock m_SPILock;
         private LockTypeCreated m_LockTypeCreated;
 
         private MELRADEXFifoLockWait(MELRADEXFifoLock LockObject)
         {
-            m_MELRADEXLock = LockObject;
+            m_SPILock = LockObject;
         }
 
         public static MELRADEXFifoLockWait CreateReadLock(MELRADEXFifoLock LockObject)
@@ -65,25 +65,25 @@ namespace LandaRia
             {
                 if (disposing)
                 {
-                    if (m_MELRADEXLock is object)
+                    if (m_SPILock is object)
                     {
                         switch (m_LockTypeCreated)
                         {
                             case LockTypeCreated.ReadLock:
                                 {
-                                    m_MELRADEXLock.ExitReadLock();
+                                    m_SPILock.ExitReadLock();
                                     break;
                                 }
 
                             case LockTypeCreated.Upgradeable:
                                 {
-                                    m_MELRADEXLock.ExitUpgradeableReadLock();
+                                    m_SPILock.ExitUpgradeableReadLock();
                                     break;
                                 }
 
                             case LockTypeCreated.Write:
                                 {
-                                    m_MELRADEXLock.ExitWriteLock();
+                                    m_SPILock.ExitWriteLock();
                                     break;
                                 }
                         }
