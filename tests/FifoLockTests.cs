@@ -33,7 +33,18 @@ namespace MftDb.Tests
         /// </summary>
         private void WaitForLog(string text, int count)
         {
-            Assert.True(SpinWait.SpinUntil(() => File.ReadAllLines(m_LogPath).Count(l => l.Contains(text)) >= count, Timeout), "no log line: " + text);
+            Assert.True(SpinWait.SpinUntil(() => ReadLog().Count(l => l.Contains(text)) >= count, Timeout), "no log line: " + text);
+        }
+
+        /// <summary>
+        /// Reads the log without denying the lock's threads their writes to it.
+        /// </summary>
+        private string[] ReadLog()
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(m_LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd().Split('\n');
+            }
         }
 
         private static Thread Start(Action action)
