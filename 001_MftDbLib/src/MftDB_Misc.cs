@@ -32,7 +32,7 @@ namespace MftDbLib
         {
             MftDb ex = this;
             SPIException ret = null;
-            long TraceId = 0;
+            int TraceId = 0;
             string TempConnString = ex.DBProviderConnectionString ?? "";
             bool CleanupUpgradeIfException = false;
 

@@ -220,7 +220,7 @@ namespace MftDbLib
                         var ConfigItems = EntityHelper.ExecuteLinqQuery(() =>
                         {
                             return (from c in EntitiesContext.AgentConfigs
-                                    where c.ServerId == ServerItem.ServerId
+                                    where c.AgentId == ServerItem.ServerId
                                     select c).ToList();
                         }, "ConfigItems");
                         foreach (var ConfigItem in ConfigItems)

@@ -40,7 +40,7 @@ namespace MftDbLib
 				{
 					return spiException;
 				}
-				LandaRia.SPIException validateException = await ValidateDBAsync(ValidateDB_Options.None, null, null);
+				LandaRia.SPIException validateException = await ValidateDBAsync(null, null, ValidateDB_Options.None);
 				if (validateException != null)
 				{
 					spiException = validateException;

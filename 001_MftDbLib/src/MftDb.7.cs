@@ -18,7 +18,19 @@ namespace MftDbLib
             ForcePrompt = 1,
             PromptOnError = 2,
             CreateNewDB = 4,
-            AcceptPriorVersion = 0x08
+            AcceptPriorVersion = 0x08,
+            ForceCredentials = 0x10
+        }
+
+        /// <summary>
+        /// The unit of an archive rule interval's retention, kept in ArchiveRuleInterval.Flags.
+        /// </summary>
+        public enum RetentionPolicyFlags
+        {
+            Days = 1,
+            Weeks = 2,
+            Months = 4,
+            Years = 8
         }
         #endregion
     }

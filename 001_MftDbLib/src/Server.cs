@@ -74,6 +74,7 @@ namespace MftDbLib
 		}
 
 		public int ServerId { get; set; }
+		public int ProgramId { get; set; }
 
 		public short HubId { get; set; }
 

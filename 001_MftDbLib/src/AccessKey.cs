@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class AccessKey
+    {
+    public Guid AccessKeyId { get; set; }
+    }
+  }

@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class AgentAdapter
+    {
+    public Guid AgentAdapterId { get; set; }
+    }
+  }

@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class Alert
+    {
+    public Guid AlertId { get; set; }
+    }
+  }

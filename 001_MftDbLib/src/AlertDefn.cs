@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class AlertDefn
+    {
+    public Guid AlertDefnId { get; set; }
+    }
+  }

@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class AlertFilter
+    {
+    public Guid AlertFilterId { get; set; }
+    }
+  }

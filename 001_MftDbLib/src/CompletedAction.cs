@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class CompletedAction
+    {
+    public Guid CompletedActionId { get; set; }
+    }
+  }

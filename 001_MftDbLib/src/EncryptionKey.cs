@@ -1,0 +1,10 @@
+using System;
+
+namespace MftDbLib
+  {
+  /// <summary>Keyed by EncryptionId, the id that FileState.EncryptionId refers to.</summary>
+  public class EncryptionKey
+    {
+    public int EncryptionId { get; set; }
+    }
+  }

@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class EndpointRootPath
+    {
+    public Guid EndpointRootPathId { get; set; }
+    }
+  }

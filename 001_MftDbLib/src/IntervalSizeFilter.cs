@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class IntervalSizeFilter
+    {
+    public Guid IntervalSizeFilterId { get; set; }
+    }
+  }

@@ -1,0 +1,9 @@
+using System;
+
+namespace MftDbLib
+  {
+  public class JobStatistic
+    {
+    public Guid JobStatisticId { get; set; }
+    }
+  }
