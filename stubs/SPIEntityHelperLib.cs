@@ -61,26 +61,18 @@ namespace SPIEntityHelperLib
             return RunAsync("SqlQueryAsync: " + sql, () => ctx.Database.SqlQuery<T>(sql, parameters).ToListAsync());
         }
 
-        private static bool LogIsActive => s_cls != null && s_cls.cSPILog.LogIsActive;
-
         private static T Run<T>(string label, Func<T> work)
         {
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
                 T ret = work();
-                if (LogIsActive)
-                {
-                    s_cls.cSPILog.InsertMsg($"{label}, Duration={SPIBase.FormatDuration(sw.Elapsed)}", false, true);
-                }
+                Log(label, sw, null);
                 return ret;
             }
             catch (Exception ex)
             {
-                if (LogIsActive)
-                {
-                    s_cls.cSPILog.InsertMsg($"{label} failed after {SPIBase.FormatDuration(sw.Elapsed)}: {SPIException.SPI_ExceptionMessage(ex)}", false, true);
-                }
+                Log(label, sw, ex);
                 throw;
             }
         }
@@ -91,19 +83,21 @@ namespace SPIEntityHelperLib
             try
             {
                 T ret = await work().ConfigureAwait(false);
-                if (LogIsActive)
-                {
-                    s_cls.cSPILog.InsertMsg($"{label}, Duration={SPIBase.FormatDuration(sw.Elapsed)}", false, true);
-                }
+                Log(label, sw, null);
                 return ret;
             }
             catch (Exception ex)
             {
-                if (LogIsActive)
-                {
-                    s_cls.cSPILog.InsertMsg($"{label} failed after {SPIBase.FormatDuration(sw.Elapsed)}: {SPIException.SPI_ExceptionMessage(ex)}", false, true);
-                }
+                Log(label, sw, ex);
                 throw;
+            }
+        }
+
+        private static void Log(string label, Stopwatch sw, Exception ex)
+        {
+            if (s_cls != null && s_cls.cSPILog.LogIsActive)
+            {
+                s_cls.cSPILog.InsertMsg(ex == null ? $"{label}, Duration={SPIBase.FormatDuration(sw.Elapsed)}" : $"{label} failed after {SPIBase.FormatDuration(sw.Elapsed)}: {SPIException.SPI_ExceptionMessage(ex)}", false, true);
             }
         }
     }
