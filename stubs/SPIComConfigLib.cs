@@ -28,11 +28,33 @@ namespace SPIComConfigLib
 
         public AgentConnectionsDataTable AgentConnections => (AgentConnectionsDataTable)Tables["AgentConnections"];
 
-        public class SourceDatabasesDataTable : TypedTableBase<SourceDatabasesRow>
+        /// <summary>The typed-table plumbing the four tables share: rows of TRow, made by create.</summary>
+        public abstract class TypedTable<TRow> : TypedTableBase<TRow> where TRow : DataRow
+        {
+            private readonly Func<DataRowBuilder, TRow> m_Create;
+
+            protected TypedTable(string tableName, Func<DataRowBuilder, TRow> create)
+            {
+                TableName = tableName;
+                m_Create = create;
+            }
+
+            protected override Type GetRowType()
+            {
+                return typeof(TRow);
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
+            {
+                return m_Create(builder);
+            }
+        }
+
+        public class SourceDatabasesDataTable : TypedTable<SourceDatabasesRow>
         {
             public SourceDatabasesDataTable()
+                : base("SourceDatabases", builder => new SourceDatabasesRow(builder))
             {
-                TableName = "SourceDatabases";
                 DataColumn key = Columns.Add("DBGUID", typeof(Guid));
                 Columns.Add("AlterDate", typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
                 Columns.Add("DBDateZero", typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
@@ -56,16 +78,6 @@ namespace SPIComConfigLib
             {
                 Rows.Add(row);
             }
-
-            protected override Type GetRowType()
-            {
-                return typeof(SourceDatabasesRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new SourceDatabasesRow(builder);
-            }
         }
 
         public class SourceDatabasesRow : DataRow
@@ -83,11 +95,11 @@ namespace SPIComConfigLib
             public int SchemaVersion { get => (int)this["SchemaVersion"]; set => this["SchemaVersion"] = value; }
         }
 
-        public class ServiceConfigsDataTable : TypedTableBase<ServiceConfigsRow>
+        public class ServiceConfigsDataTable : TypedTable<ServiceConfigsRow>
         {
             public ServiceConfigsDataTable()
+                : base("ServiceConfigs", builder => new ServiceConfigsRow(builder))
             {
-                TableName = "ServiceConfigs";
                 DataColumn key = Columns.Add("ServiceConfigId", typeof(Guid));
                 Columns.Add("DBGUID", typeof(Guid));
                 Columns.Add("ServerId", typeof(int));
@@ -120,16 +132,6 @@ namespace SPIComConfigLib
             {
                 Rows.Add(row);
             }
-
-            protected override Type GetRowType()
-            {
-                return typeof(ServiceConfigsRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new ServiceConfigsRow(builder);
-            }
         }
 
         public class ServiceConfigsRow : DataRow
@@ -161,11 +163,11 @@ namespace SPIComConfigLib
             public string AlterUser { get => this["AlterUser"] as string; set => this["AlterUser"] = value; }
         }
 
-        public class AgentConfigsDataTable : TypedTableBase<AgentConfigsRow>
+        public class AgentConfigsDataTable : TypedTable<AgentConfigsRow>
         {
             public AgentConfigsDataTable()
+                : base("AgentConfigs", builder => new AgentConfigsRow(builder))
             {
-                TableName = "AgentConfigs";
                 DataColumn key = Columns.Add("AgentConfigId", typeof(Guid));
                 Columns.Add("ServiceConfigId", typeof(Guid));
                 Columns.Add("AccessName", typeof(string));
@@ -190,16 +192,6 @@ namespace SPIComConfigLib
             {
                 Rows.Add(row);
             }
-
-            protected override Type GetRowType()
-            {
-                return typeof(AgentConfigsRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new AgentConfigsRow(builder);
-            }
         }
 
         public class AgentConfigsRow : DataRow
@@ -223,11 +215,11 @@ namespace SPIComConfigLib
             public string AlterUser { get => this["AlterUser"] as string; set => this["AlterUser"] = value; }
         }
 
-        public class AgentConnectionsDataTable : TypedTableBase<AgentConnectionsRow>
+        public class AgentConnectionsDataTable : TypedTable<AgentConnectionsRow>
         {
             public AgentConnectionsDataTable()
+                : base("AgentConnections", builder => new AgentConnectionsRow(builder))
             {
-                TableName = "AgentConnections";
                 DataColumn key = Columns.Add("ConnectionId", typeof(Guid));
                 Columns.Add("SourceServiceConfigId", typeof(Guid));
                 Columns.Add("DestServiceConfigId", typeof(Guid));
@@ -256,16 +248,6 @@ namespace SPIComConfigLib
             public void AddAgentConnectionsRow(AgentConnectionsRow row)
             {
                 Rows.Add(row);
-            }
-
-            protected override Type GetRowType()
-            {
-                return typeof(AgentConnectionsRow);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new AgentConnectionsRow(builder);
             }
         }
 
