@@ -116,9 +116,17 @@ namespace LandaRia
                     Version v = (Assembly.GetEntryAssembly() ?? typeof(SPIBase).Assembly).GetName().Version;
                     m_SharedDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName, $"{v.Major}.{v.Minor}");
                 }
-                return m_SharedDataFolder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? m_SharedDataFolder : m_SharedDataFolder + Path.DirectorySeparatorChar;
+                return WithSeparator(m_SharedDataFolder);
             }
             set { m_SharedDataFolder = value; }
+        }
+
+        /// <summary>
+        /// The folder path ending with a separator, as callers join file names straight onto it.
+        /// </summary>
+        internal static string WithSeparator(string path)
+        {
+            return path.EndsWith(Path.DirectorySeparatorChar.ToString()) ? path : path + Path.DirectorySeparatorChar;
         }
 
         public void SharedDataFolderForProductVersionCreate()

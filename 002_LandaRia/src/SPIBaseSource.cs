@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using LandaRia;
 
 /// <summary>
@@ -13,14 +12,7 @@ public static class SPIBaseSource
     /// <summary>
     /// Folder of the running program, ending with a separator.
     /// </summary>
-    public static string AppPath
-    {
-        get
-        {
-            string path = AppDomain.CurrentDomain.BaseDirectory;
-            return path.EndsWith(Path.DirectorySeparatorChar.ToString()) ? path : path + Path.DirectorySeparatorChar;
-        }
-    }
+    public static string AppPath => SPIBase.WithSeparator(AppDomain.CurrentDomain.BaseDirectory);
 
     /// <summary>
     /// Attaches an unexpected exception to the log, with the two texts before its message.
