@@ -34,7 +34,7 @@ namespace SPIWPFLib
         /// <summary>Logs the exception through SPIBase and shows its messages.</summary>
         public void DebugNotify(Exception ex, Window owner = null)
         {
-            m_cls.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.SPI_SEV_ERROR, SPIBase.EventCategory.SPI_CAT_NONE, ex);
+            SPIBaseSource.SPI_AssertErrAttach(ex);
             Show(SPIException.SPI_ExceptionMessage(ex), owner, null, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
