@@ -12,9 +12,9 @@ namespace MftDb.Tests
     {
         internal const string SqlConnectionString = "Data Source=.;Initial Catalog=MftTest;Integrated Security=True";
 
-        internal static MftDbLib.MftDb NewMftDb(string ConnectionString = SqlConnectionString)
+        internal static MftDbLib.MftDb NewMftDb(string ConnectionString = SqlConnectionString, SPIBase spi = null)
         {
-            return new MftDbLib.MftDb(new SPIBase("MftDbTests"), new SPIComConfig(), null, ConnectionString);
+            return new MftDbLib.MftDb(spi ?? new SPIBase("MftDbTests"), new SPIComConfig(), null, ConnectionString);
         }
 
         [Fact]

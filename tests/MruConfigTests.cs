@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using LandaRia;
 using MftDbLib;
-using SPIComConfigLib;
 using Xunit;
 
 namespace MftDb.Tests
@@ -21,7 +20,7 @@ namespace MftDb.Tests
         public MruConfigTests()
         {
             SPIBase spi = new SPIBase("MftDbTests") { SharedDataFolderForProductVersion = m_Folder };
-            m_MftDb = new MftDbLib.MftDb(spi, new SPIComConfig(), null, MftDbTests.SqlConnectionString);
+            m_MftDb = MftDbTests.NewMftDb(spi: spi);
             // The configuration DataSet is static: each test reads its own file anew.
             MftDbLib.MftDb.MftDBDataSet = null;
             m_ConfigPath = Path.Combine(m_Folder, "MFTDbConfig.xml");
