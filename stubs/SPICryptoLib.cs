@@ -8,10 +8,10 @@ using LandaRia;
 
 namespace SPICryptoLib
 {
-    /// <summary>Text encodings for symmetric translation; each also selects its own key.</summary>
+    /// <summary>Text encodings for symmetric translation; the value is the key selector used (encodeAscii: the password key, 2).</summary>
     public enum EncodeTypes
     {
-        encodeAscii = 100
+        encodeAscii = 2
     }
 
     public class SPICrypto
