@@ -391,6 +391,7 @@ namespace MftDbLib
                     await ex.CreateNewDatabaseAsync(DBConfigRec.SQLInstanceName, DBConfigRec.DatabaseName, "",
                         UserId, Password, DBConfigRec.FailoverPartner,
                         PartExternalUser, PartExternalPass, PartExternalCertFindType, PartExternalCertMatchValue);
+                    ex.DBProviderConnectionString = BldSql.ConnectionString;
                     CurrentDbVersion = MftDb.CurrentMftDbVersion;
                 }
 
