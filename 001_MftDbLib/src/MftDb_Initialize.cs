@@ -347,6 +347,7 @@ namespace MftDbLib
                 }
 
                 this.DBProviderConnectionString = partialConnectionBuilder.ConnectionString;
+                _EntityConnectionString = null;
 
                 using (MFTEntitiesWrapper EntitiesWrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
