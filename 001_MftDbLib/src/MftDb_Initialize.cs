@@ -727,7 +727,9 @@ namespace MftDbLib
                     await ExecuteSQLScriptAsync(SQL, EntitiesContext);
 
                     // The hub id is set after the schema script runs and before the default
-                    // archive rules are created.
+                    // archive rules are created; the hub rows take the database guid, so it is
+                    // written first.
+                    ControlValueSet("DatabaseGuid", System.Guid.NewGuid());
                     await SetHubIdForNewDatabaseAsync(EntitiesContext, AgentReg1, AgentReg2, AgentCertFindType, AgentCertMatchValue);
 
                     await CreateDefaultArchiveRulesAsync(EntitiesContext);
@@ -736,7 +738,6 @@ namespace MftDbLib
                 // context, so they are saved only after the seeding context above has been
                 // disposed.
                 ControlValueSet("MftDBVersion", CurrentMftDbVersion);
-                ControlValueSet("DatabaseGuid", System.Guid.NewGuid());
                 ControlValueSet("ProductName", SPIBaseSource.cSPI.ProductName);
             }
             catch (Exception ex)
