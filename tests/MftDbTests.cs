@@ -43,6 +43,7 @@ namespace MftDb.Tests
         {
             Assert.Equal("Data Source=s;(SQL credentials);Initial Catalog=d", MftDbLib.MftDb.DisplayableConnectionString("Data Source=s;User ID=u;Password=p;Initial Catalog=d"));
             Assert.Equal("Server=s;(SQL credentials);Database=d", MftDbLib.MftDb.DisplayableConnectionString("Server=s;uid=u;pwd=p;Database=d"));
+            Assert.Equal("Server=s;(SQL credentials);Database=d", MftDbLib.MftDb.DisplayableConnectionString("Server=s;Password=p;User ID=u;Database=d"));
             Assert.Equal(SqlConnectionString, MftDbLib.MftDb.DisplayableConnectionString(SqlConnectionString));
             Assert.Equal("", MftDbLib.MftDb.DisplayableConnectionString(null));
         }

@@ -28,6 +28,8 @@ public partial class MftDb
         string DisplayableConnectionString = null;
         int pos;
         ConnectionString = ConnectionString ?? "";
+        // The password segment is taken out wherever it stands, so it never reaches the result.
+        ConnectionString = System.Text.RegularExpressions.Regex.Replace(ConnectionString, @"(?i)(?<=^|;)\s*(PASSWORD|PWD)\s*=[^;]*;?", "");
 
         // Example: "Server=s;User ID=u;Password=p;Database=d" becomes "Server=s;(SQL
         // credentials);Database=d".
@@ -46,9 +48,8 @@ public partial class MftDb
             DisplayableConnectionString = "";
         DisplayableConnectionString = DisplayableConnectionString + "(SQL credentials);";
 
-        // The text is cut at two semicolons: the one ending the user id segment and the one ending
-        // the next segment. That next segment is dropped whatever its key is, so it is expected to
-        // hold the password.
+        // The text is cut at the semicolon ending the user id segment; the password is already
+        // gone.
         pos = ConnectionString.IndexOf(";", pos);
         if (pos > 0)
         {
@@ -56,13 +57,7 @@ public partial class MftDb
             // If the string ends right after a semicolon, nothing follows, so the placeholder
             // alone ends the result.
             if (pos >= ConnectionString.Length) return DisplayableConnectionString;
-            pos = ConnectionString.IndexOf(";", pos);
-            if (pos > 0)
-            {
-                checked { ++pos; }
-                if (pos >= ConnectionString.Length) return DisplayableConnectionString;
-                DisplayableConnectionString = DisplayableConnectionString + ConnectionString.Substring(pos);
-            }
+            DisplayableConnectionString = DisplayableConnectionString + ConnectionString.Substring(pos);
         }
         return DisplayableConnectionString;
     }
