@@ -139,12 +139,12 @@ namespace MftDbLib
             OpenConfigAgain:
                 ex._EntityConnectionString = null;
                 ex.DBProviderConnectionString = "";
-                // Because the connection string was just cleared, the check after SkipDfsn throws,
-                // and the general handler replaces this terminate result.
+                // The terminate result is returned at once; the finally block restores the
+                // caller's connection string.
                 if (SPIBaseSource.cSPI.SPI_TerminateProgram)
                 {
                     ret = new SPIException(SPIBaseSource.cSPI, null, 0, "Program is terminating.", LandaRia.SPIBase.EventSeverity.SPI_SEV_INFO, LandaRia.SPIBase.EventCategory.SPI_CAT_TERMINATE);
-                    goto SkipDfsn;
+                    goto FuncExit;
                 }
 
                 // Repeated because the failure paths below add ForcePrompt before jumping back.
@@ -505,6 +505,12 @@ namespace MftDbLib
                         if ((Options & ValidateDB_Options.PromptOnError) != 0)
                         {
                             g_WPFThemes.DisplayAlert("Your requested database is not at a compatible version level. You will be prompted to create a new database or open another existing database. ", null, null, System.Windows.WindowStartupLocation.CenterOwner);
+                            // The lock on this database is released before another one is opened.
+                            if (CleanupUpgradeIfException)
+                            {
+                                ex.ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
+                            }
+                            CleanupUpgradeIfException = false;
                             Options |= ValidateDB_Options.ForcePrompt;
                             DBConfigRec = null;
                             goto OpenConfigAgain;
@@ -670,6 +676,11 @@ namespace MftDbLib
             }
             finally
             {
+                // The upgrade lock is reset while the upgraded database is still the one open.
+                if (CleanupUpgradeIfException)
+                {
+                    ex.ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
+                }
                 // On failure the caller's original connection string is restored and the error is
                 // written to the event log.
                 if (ret != null)
@@ -680,15 +691,11 @@ namespace MftDbLib
                         te.SPI_LogEvent(ret.ToString(), System.Diagnostics.EventLogEntryType.Error);
                     }
                 }
-                if (CleanupUpgradeIfException)
-                {
-                    ex.ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
-                }
 
                 SPIBaseSource.cSPI.SPIExit(TraceId);
             }
 
-        // Both catch blocks jump here after the finally block has run.
+        // Both catch blocks and the terminate check jump here after the finally block has run.
         FuncExit:;
 
             return ret;
