@@ -684,7 +684,7 @@ namespace MftDbLib
                         Result = LastNumAllocated + 1;
                     }
                     //If there is already sufficient numbers in the reserve range, set result and skip database incrementation
-                    if (Result < EndOfRange)
+                    if (Result <= EndOfRange)
                     {
                         DoExit = true;
                     }
@@ -745,8 +745,9 @@ namespace MftDbLib
                         }
                         else
                         {
-                            // PriorValue is the value this read saw. The UPDATE below succeeds
-                            // only if the row still holds it.
+                            // PriorValue is the value this read saw, with null read as 0. The
+                            // UPDATE below succeeds only if the row still holds it.
+                            Control.BigIntValue = Control.BigIntValue ?? 0;
                             PriorValue = Control.BigIntValue;
                             if ((Control.BigIntValue ?? 0) >= Int32.MaxValue - Increment) Control.BigIntValue = 1;
                             if (Mod11)
@@ -766,7 +767,7 @@ namespace MftDbLib
 
                             //Optimistic currency is used here to prevent number clashes through the Update statement failing under certain conditions 
                             if (ExecuteSqlCommand(EntitiesContext, "Update SPI_Control Set BigIntValue=@P0, AlterDate=@P1, AlterUser=@P2 " +
-                                "Where ItemName=@P3 and BigIntValue=@P4 ", Control.BigIntValue, Control.AlterDate, Control.AlterUser, 
+                                "Where ItemName=@P3 and ISNULL(BigIntValue, 0)=@P4 ", Control.BigIntValue, Control.AlterDate, Control.AlterUser, 
                                 ItemName, PriorValue) > 0)
                             {
                                 DoExit = true;
