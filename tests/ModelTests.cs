@@ -74,5 +74,15 @@ namespace MftDb.Tests
             string script = File.ReadAllText(SPIBaseSource.AppPath + "DBInitialize.sql");
             Assert.Matches(@"CREATE NONCLUSTERED INDEX \[IX_RootGroupId_FileInstanceId\] ON \[dbo\]\.\[FileStates\] \(\[RootGroupId\] ASC, \[FileInstanceId\]", script);
         }
+
+        [Fact]
+        public void QueuedFolderScanRoundTripsThroughItsProtobufContract()
+        {
+            var scan = new QueuedFolderScan { FolderScanId = System.Guid.NewGuid(), VolumeId = 3, VolScanPath = @"\\Data\In", Priority = 2 };
+            QueuedFolderScan copy = ProtoBuf.Serializer.DeepClone(scan);
+            Assert.Equal(scan.FolderScanId, copy.FolderScanId);
+            Assert.Equal(@"\\Data\In", copy.VolScanPath);
+            Assert.Equal(2, copy.Priority);
+        }
     }
 }

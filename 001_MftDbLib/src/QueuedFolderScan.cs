@@ -13,12 +13,13 @@ namespace MftDbLib
 	/// DTO class for the QueuedFolderScan table.
 	/// </summary>
 	[ProtoContract]
-	[ProtoPartialMember(1, "FileId")]
+	[ProtoPartialMember(1, "FolderScanId")]
 	[ProtoPartialMember(2, "VolumeId")]
 	[ProtoPartialMember(3, "WhenToScan")]
 	[ProtoPartialMember(4, "BusyHubId")]
 	[ProtoPartialMember(5, "Priority")]
 	[ProtoPartialMember(6, "Flags")]
+	[ProtoPartialMember(7, "VolScanPath")]
 	public class QueuedFolderScan : IIdentifier<Guid>
 	{
 		public Guid FolderScanId { get; set; }
@@ -46,8 +47,8 @@ namespace MftDbLib
 
 
 		/// <summary>
-		/// The identity is the FolderScanId Guid, while the protobuf contract above lists FileId,
-		/// VolumeId and the scheduling fields as members.
+		/// The identity is the FolderScanId Guid, which the protobuf contract above lists with
+		/// VolumeId, the scan path and the scheduling fields.
 		/// </summary>
 		Guid IIdentifier<Guid>.Id
 		{
