@@ -129,7 +129,8 @@ namespace MftDbLib
                   BusyProgressMessage = "";
                   if( IsBusy )
                   {
-                     m_BusyStartTime = SPIBase.DBDateZero;
+                     m_BusyStartTime = DateTime.UtcNow;
+                     m_BusyElapsedTimer.Enabled = true;
                   }
                   else
                   {
@@ -654,10 +655,10 @@ namespace MftDbLib
                txtDBPath.Text = "";
                BusyTaskMessage = "Initializing an existing database...";
             }
+            // Clears any earlier failure flag so the new attempt can be saved.
+            m_BusyCancelRequested = false;
             if( m_CreatingDB || m_InitDb )
             {
-               // Clears any earlier failure flag so the new attempt can be saved.
-               m_BusyCancelRequested = false;
                string UserSql = null;
                // m_Register4 comes back from CredentialsWindow by ref in cmdCredentials_Click and
                // is translated before being passed as UserSql.
@@ -680,9 +681,8 @@ namespace MftDbLib
          catch( System.Exception exc )
          {
             MftDb.g_WPFThemes.DebugNotify( exc, this );
-            // After a failure the flag stays true. A later plain open then returns from
-            // UpdateConfigRecord without saving, because only create or initialize resets it, or
-            // setting BusyCancelVisibility.
+            // After a failure the flag stays true until the next Continue or setting
+            // BusyCancelVisibility clears it.
             m_BusyCancelRequested = true;
          }
          finally
