@@ -39,10 +39,12 @@ namespace MftDbLib
             _MFTEntities = new MftEntities(ConnectionString);
             // Counted only after the context constructor returns, so a constructor that throws
             // leaves the count unchanged.
-            Interlocked.Increment(ref _NumActiveContexts);
+            int l_NumActive = Interlocked.Increment(ref _NumActiveContexts);
 
-            // The maximum only ever grows; nothing here resets it.
-            if (_NumActiveContexts > _MaxNumActiveContexts) { _MaxNumActiveContexts = _NumActiveContexts; }
+            // The maximum only ever grows; nothing here resets it. The compare and store is retried
+            // until no other thread has changed the maximum in between.
+            int l_Max;
+            while ((l_Max = _MaxNumActiveContexts) < l_NumActive && Interlocked.CompareExchange(ref _MaxNumActiveContexts, l_NumActive, l_Max) != l_Max) { }
         }
 
 
