@@ -93,7 +93,7 @@ public partial class MftDb
                 HelpPath = SPIBaseSource.AppPath + "MFT.chm";
             // This changes the current directory for the whole process, not just for this call.
             Environment.CurrentDirectory = SPIBaseSource.cSPI.SPI_GetDirFromPath(HelpPath, false);
-            System.Windows.Forms.Help.ShowHelp(new System.Windows.Forms.Form(), HelpPath, System.Windows.Forms.HelpNavigator.TopicId, HelpTopicId);
+            System.Windows.Forms.Help.ShowHelp(null, HelpPath, System.Windows.Forms.HelpNavigator.TopicId, HelpTopicId);
         }
         catch (Exception ex)
         {
