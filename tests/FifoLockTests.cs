@@ -110,6 +110,33 @@ namespace MftDb.Tests
         }
 
         [Fact]
+        public void ReleasedReaderIsNotHeldBackByAWriterQueuedAfterIt()
+        {
+            MELRADEXFifoLock fifo = new MELRADEXFifoLock("late writer");
+            ConcurrentQueue<string> granted = new ConcurrentQueue<string>();
+            ManualResetEventSlim queued = new ManualResetEventSlim();
+            Thread holder = Start(() =>
+            {
+                fifo.EnterWriteLock();
+                queued.Wait();
+                // The reader's entry is released first; queueing again right away must not undo that.
+                fifo.ExitWriteLock();
+                fifo.EnterWriteLock();
+                granted.Enqueue("W2");
+                fifo.ExitWriteLock();
+            });
+            Assert.True(SpinWait.SpinUntil(() => fifo.OwningManagedThreadId != 0, Timeout));
+            Thread reader = Start(() => { fifo.EnterReadLock(); granted.Enqueue("R"); fifo.ExitReadLock(); });
+            WaitForLog("Waiting for ReadLock", 1);
+            Thread writer = Start(() => { fifo.EnterWriteLock(); granted.Enqueue("W"); fifo.ExitWriteLock(); });
+            WaitForLog("Waiting for WriteLock", 1);
+
+            queued.Set();
+            JoinAll(reader, writer, holder);
+            Assert.Equal(new[] { "R", "W", "W2" }, granted);
+        }
+
+        [Fact]
         public void UpgradeableHolderTakesTheWriteLock()
         {
             MELRADEXFifoLock fifo = new MELRADEXFifoLock("upgrade");

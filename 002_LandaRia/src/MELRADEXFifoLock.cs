@@ -355,9 +355,13 @@ namespace LandaRia
 
             Stopwatch w = null;
             WaitTaskInfo waitTask = null;
+            ManualResetEvent readEvent;
 
             lock (m_WaitingTasks)
             {
+                // The event of the read entry this reader waits for, taken while the list is
+                // locked.
+                readEvent = m_WaitingReadEvent;
                 // Check for recursive lock, we don't limit those
                 if ((m_WaitingTasks.Count > 0 || m_LockObject.WaitingWriteCount > 0) && m_LockObject.IsReadLockHeld == false && m_LockObject.IsUpgradeableReadLockHeld == false && m_LockObject.IsWriteLockHeld == false)
                 {
@@ -402,7 +406,7 @@ namespace LandaRia
             {
                 // Readers wait on the shared event, not on a per-task event. The read WaitTaskInfo
                 // is never queued again and has no event to dispose.
-                m_WaitingReadEvent.WaitOne();
+                readEvent.WaitOne();
                 m_LockObject.EnterReadLock();
                 w.Stop();
             }
@@ -688,6 +692,10 @@ namespace LandaRia
                     {
                         m_ReadEventInWaitingTasks = false;
                         m_WaitingReadEvent.Set();
+                        // The released readers keep the set event. Later read entries and the
+                        // writers' resets use a new one, so no reset can catch a released reader
+                        // before its wait.
+                        m_WaitingReadEvent = new ManualResetEvent(false);
                     }
                     else
                     {
