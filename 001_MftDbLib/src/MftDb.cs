@@ -21,7 +21,7 @@ public partial class MftDb
     /// <summary>
     /// Masks the credentials in a connection string before it is logged. The search is
     /// case-insensitive, and "USER ID=" is tried before "UID=". If neither key is found, the input
-    /// comes back unchanged, with null returned as "".
+    /// comes back without its password segment, with null returned as "".
     /// </summary>
     internal static string DisplayableConnectionString(string ConnectionString)
     {
