@@ -4,7 +4,7 @@ namespace MftDbLib
 {
     public partial class MftDb
     {
-        #region REPO_ENUMS
+        #region Enums
         /// <summary>
         /// Bit flags, so options combine with bitwise OR; keep each value a distinct power of two.
         /// </summary>
