@@ -20,7 +20,7 @@ namespace LandaRia
             Standard,
             Module,
             Minor,
-            tale_MethodDetail,
+            MethodDetail,
             Full
         }
 

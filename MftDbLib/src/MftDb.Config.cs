@@ -56,7 +56,7 @@ namespace MftDbLib
             int iStartIndex = 0;
             try
             {
-                iStartIndex = cSPI.SPIEnter(ModuleName + ".SaveMFTDbConfig", SPIBase.EnterExitTraceLevels.tale_MethodDetail);
+                iStartIndex = cSPI.SPIEnter(ModuleName + ".SaveMFTDbConfig", SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 cSPI.SharedDataFolderForProductVersionCreate();
                 // An existing config file is moved to .bak before the new one is written, so only
@@ -94,7 +94,7 @@ namespace MftDbLib
             int iStartIndex = 0;
             try
             {
-                iStartIndex = cSPI.SPIEnter(ModuleName + ".BuildDBConfigDataset", SPIBase.EnterExitTraceLevels.tale_MethodDetail);
+                iStartIndex = cSPI.SPIEnter(ModuleName + ".BuildDBConfigDataset", SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 if (DbId != 0)
                 {   // Messages for this are already handled upstream
@@ -343,7 +343,7 @@ namespace MftDbLib
             bool DbConvertSuccessful = false;
             try
             {
-                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.tale_MethodDetail);
+                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
@@ -398,7 +398,7 @@ namespace MftDbLib
             bool DbConvertSuccessful = false;
             try
             {   // Add ChangeLogs, ServerUsages with defaults
-                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.tale_MethodDetail);
+                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
@@ -489,7 +489,7 @@ namespace MftDbLib
             bool DbConvertSuccessful = false;
             try
             {   // Drop and re-add ChangeLogs
-                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.tale_MethodDetail);
+                iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
                 using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
