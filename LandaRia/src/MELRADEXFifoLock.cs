@@ -290,7 +290,7 @@ namespace LandaRia
             if (cSPI.cSPILog.LogIsActive)
             {
                 // Wait occurred or TraceWriteLocks is turned on so log the lock
-                if (TraceWriteLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
+                if (TraceWriteLocks || (w is object && w.Elapsed.TotalMilliseconds > 0d))
                 {
                     cSPI.cSPILog.InsertMsg($"EnterWriteLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                 }
@@ -342,7 +342,7 @@ namespace LandaRia
             if (cSPI.cSPILog.LogIsActive)
             {
                 // Wait occurred or TraceWriteLocks is turned on so log the lock
-                if (TraceWriteLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
+                if (TraceWriteLocks || (w is object && w.Elapsed.TotalMilliseconds > 0d))
                 {
                     cSPI.cSPILog.InsertMsg($"EnterUpgradeableReadLock locked {LockName}-{m_LockId:n0}, LockWait={(w is null ? "0.0ms" : SPIBase.FormatDuration(w.Elapsed.TotalMilliseconds))}, m_NumActiveLocks={m_NumActiveLocks:n0}" + Environment.NewLine + $"    RecursiveReadCount={m_LockObject.RecursiveReadCount:n0}, RecursiveUpgradeCount={m_LockObject.RecursiveUpgradeCount:n0}, RecursiveWriteCount={m_LockObject.RecursiveWriteCount:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                 }
@@ -370,7 +370,7 @@ namespace LandaRia
                         cSPI.cSPILog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
-                    waitTask = new WaitTaskInfo() { WaitEvent = default, ManagedThreadId = 0 };
+                    waitTask = new WaitTaskInfo() { WaitEvent = null, ManagedThreadId = 0 };
                     // A read entry already exists, so this reader just waits on the shared event
                     // without adding a node.
                     if (m_ReadEventInWaitingTasks)
@@ -392,7 +392,7 @@ namespace LandaRia
                         cSPI.cSPILog.InsertMsg($"Waiting for ReadLock {LockName}-{m_LockId:n0}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}" + AddCaller());
                     }
                     w = Stopwatch.StartNew();
-                    waitTask = new WaitTaskInfo() { WaitEvent = default, ManagedThreadId = 0 };
+                    waitTask = new WaitTaskInfo() { WaitEvent = null, ManagedThreadId = 0 };
                     if (m_ReadEventInWaitingTasks == false)
                     {
                         m_WaitingReadEvent.Reset();
@@ -413,7 +413,7 @@ namespace LandaRia
 
             IncrementLockCount();
 
-            if (TraceReadLocks | (w is object && w.Elapsed.TotalMilliseconds > 0d))
+            if (TraceReadLocks || (w is object && w.Elapsed.TotalMilliseconds > 0d))
             {
                 if (cSPI.cSPILog.LogIsActive)
                 {
@@ -436,7 +436,7 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cSPI.cSPILog.LogIsActive & TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceWriteLocks)
                 {
                     if (m_LockObject.RecursiveWriteCount <= 1)
                     {
@@ -474,7 +474,7 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cSPI.cSPILog.LogIsActive & TraceWriteLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceWriteLocks)
                 {
                     if (m_LockObject.RecursiveUpgradeCount <= 1)
                     {
@@ -516,7 +516,7 @@ namespace LandaRia
                     OwningManagedThreadId = 0;
                 }
 
-                if (cSPI.cSPILog.LogIsActive & TraceReadLocks)
+                if (cSPI.cSPILog.LogIsActive && TraceReadLocks)
                 {
                     if (m_LockObject.RecursiveReadCount <= 1)
                     {
@@ -714,15 +714,15 @@ namespace LandaRia
                     {
                         if (waitTask.WaitEvent is null)
                         {
-                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Read, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{nameof(ReleaseNextWaitingTask)} released task for Read, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                         else if (waitTask.IsWriteLock)
                         {
-                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Write, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{nameof(ReleaseNextWaitingTask)} released task for Write, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                         else
                         {
-                            cSPI.cSPILog.InsertMsg($"{"ReleaseNextWaitingTask"} released task for Upgradeable, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
+                            cSPI.cSPILog.InsertMsg($"{nameof(ReleaseNextWaitingTask)} released task for Upgradeable, ThreadId={waitTask.ManagedThreadId}, m_WaitingTasks.Count={m_WaitingTasks.Count:n0}");
                         }
                     }
 
