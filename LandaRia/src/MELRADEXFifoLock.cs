@@ -1,9 +1,7 @@
 using System;
 using System.Threading;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using static SPIBaseSource;
 namespace LandaRia
 {
@@ -631,7 +629,7 @@ namespace LandaRia
 
         public void Dispose()
         {
-            // Do not change this code.  Put cleanup code in 'Dispose(disposing As Boolean)' method
+            // Do not change this code.  Put cleanup code in 'Dispose(bool disposing)' method
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -686,7 +684,7 @@ namespace LandaRia
                         continue;
                     }
 
-                    // Found something we an release
+                    // Found something we can release
                     m_WaitingTasks.Remove(waitNode);
                     if (waitTask.WaitEvent is null)
                     {

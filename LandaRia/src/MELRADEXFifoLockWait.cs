@@ -8,7 +8,7 @@ namespace LandaRia
     /// </summary>
     public class MELRADEXFifoLockWait : IDisposable
     {
-        // Choice of locks created by the class for DisposeWaitLock
+        // Choice of locks created by the class for Dispose
         private enum LockTypeCreated
         {
             /// <summary>
@@ -96,7 +96,7 @@ namespace LandaRia
 
         public void Dispose()
         {
-            // Do not change this code.  Put cleanup code in Dispose(disposing As Boolean) above.
+            // Do not change this code.  Put cleanup code in Dispose(bool disposing) above.
             Dispose(true);
             GC.SuppressFinalize(this);
         }
