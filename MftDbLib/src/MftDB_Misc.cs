@@ -30,20 +30,19 @@ namespace MftDbLib
         /// </summary>
         public async Task<SPIException> ValidateDBAsync(DbMRUItem MRUItem = null, Window ParentWindow = null, ValidateDB_Options Options = ValidateDB_Options.PromptOnError)
         {
-            MftDb ex = this;
             SPIException ret = null;
             int TraceId = 0;
-            string TempConnString = ex.DBProviderConnectionString ?? "";
+            string TempConnString = DBProviderConnectionString ?? "";
             bool CleanupUpgradeIfException = false;
 
             try
             {
                 DateTime ExpireMRUDate;
-                TraceId = SPIBaseSource.cSPI.SPIEnter(ex.ModuleName + ".ValidateDBAsync");
+                TraceId = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ValidateDBAsync");
                 // The database GUID is reset first, so a failed open never leaves the previous
                 // database's GUID in place.
-                ex._DBGuid = Guid.Empty;
-                if ((ex.DBProviderName ?? string.Empty).Length == 0)
+                _DBGuid = Guid.Empty;
+                if ((DBProviderName ?? string.Empty).Length == 0)
                 {
                     throw new System.ApplicationException("You cannot access the database before setting DBProviderName.");
                 }
@@ -61,7 +60,7 @@ namespace MftDbLib
                 }
                 if (MftDBDataSet == null)
                 {
-                    ex.LoadMFTDbConfig();
+                    LoadMFTDbConfig();
                 }
                 MftDBConfig.DBConfigRow DBConfigRec = null;
                 if (MRUItem != null)
@@ -137,8 +136,8 @@ namespace MftDbLib
             // Every retry or re-prompt jumps back here; the connection string is cleared so that a
             // failed pass never leaves a half-built one set.
             OpenConfigAgain:
-                ex._EntityConnectionString = null;
-                ex.DBProviderConnectionString = "";
+                _EntityConnectionString = null;
+                DBProviderConnectionString = "";
                 // The terminate result is returned at once; the finally block restores the
                 // caller's connection string.
                 if (SPIBaseSource.cSPI.SPI_TerminateProgram)
@@ -168,7 +167,7 @@ namespace MftDbLib
                     {
                         OpenDBDialog.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                     }
-                    DBConfigRec = OpenDBDialog.OpenOrCreateDatabase(ref PlainTextUserId, ref PlainTextPassword, ex);
+                    DBConfigRec = OpenDBDialog.OpenOrCreateDatabase(ref PlainTextUserId, ref PlainTextPassword, this);
                     if (DBConfigRec == null)
                     {
                         throw new SPIException(SPIBaseSource.cSPI, null, 0, "Database open dialog was canceled. ", SPIBase.EventSeverity.SPI_SEV_INFO, SPIBase.EventCategory.SPI_CAT_CANCEL);
@@ -272,7 +271,7 @@ namespace MftDbLib
                     BldSql.IntegratedSecurity = true;
                 }
 
-                ex.DBProviderConnectionString = BldSql.ConnectionString;
+                DBProviderConnectionString = BldSql.ConnectionString;
                 int CurrentDbVersion = 0;
                 bool DbOpened = false;
                 Exception InnerEx = null;
@@ -280,13 +279,13 @@ namespace MftDbLib
                 // problem; a database without the MftDBVersion control value reads as version 0.
                 try
                 {
-                    using (var Conn = new SqlConnection(ex.DBProviderConnectionString))
+                    using (var Conn = new SqlConnection(DBProviderConnectionString))
                     {
                         Conn.Open();
                         DbOpened = true;
                     }
 
-                    CurrentDbVersion = ex.ControlValueGet("MftDBVersion", 0);
+                    CurrentDbVersion = ControlValueGet("MftDBVersion", 0);
                 }
                 catch (System.Data.SqlClient.SqlException sqlEx)
                 {
@@ -298,9 +297,9 @@ namespace MftDbLib
                     bool RetryAllowed = sqlEx.Class >= 20 && ((Options & ValidateDB_Options.PromptOnError) != 0 || DateTime.UtcNow < SqlRetryAfter);
                     SqlRetryAllowed = RetryAllowed;
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    InnerEx = ex2;
+                    InnerEx = ex;
                     SPIBaseSource.cSPI.SPI_ErrAttach(0, "", false, -1, false, SPIBase.EventSeverity.SPI_SEV_NONE, SPIBase.EventCategory.SPI_CAT_NONE, InnerEx);
                 }
 
@@ -348,7 +347,7 @@ namespace MftDbLib
                         throw new SPIException(SPIBaseSource.cSPI, null, 0, string.Format("The database ({0}, {1}) does not appear to be a SureSync MFT database. ", DBConfigRec.SQLInstanceName, DBConfigRec.DatabaseName), SPIBase.EventSeverity.SPI_SEV_ERROR, SPIBase.EventCategory.SPI_CAT_CANCEL);
                     }
 
-                    using (var Conn = new SqlConnection(ex.DBProviderConnectionString))
+                    using (var Conn = new SqlConnection(DBProviderConnectionString))
                     {
                         Conn.Open();
                         using (var Cmd = new SqlCommand("select count(*) from sys.Tables where type='U' and name not like 'sys%'", Conn))
@@ -388,17 +387,17 @@ namespace MftDbLib
                     string PartExternalCertMatchValue = "";
                     PartExternalPass = DlgAgentCredentials.GetCredentials(ref PartExternalUser, ref PartExternalCertFindType, ref PartExternalCertMatchValue);
 
-                    await ex.CreateNewDatabaseAsync(DBConfigRec.SQLInstanceName, DBConfigRec.DatabaseName, "",
+                    await CreateNewDatabaseAsync(DBConfigRec.SQLInstanceName, DBConfigRec.DatabaseName, "",
                         UserId, Password, DBConfigRec.FailoverPartner,
                         PartExternalUser, PartExternalPass, PartExternalCertFindType, PartExternalCertMatchValue);
-                    ex.DBProviderConnectionString = BldSql.ConnectionString;
+                    DBProviderConnectionString = BldSql.ConnectionString;
                     CurrentDbVersion = MftDb.CurrentMftDbVersion;
                 }
 
-                ex._HubId = DBConfigRec.HubId;
+                _HubId = DBConfigRec.HubId;
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubId set to {0:n0}", ex._HubId), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubId set to {0:n0}", _HubId), true, true);
                 }
 
                 // For schema versions 74 to 76, the FileStates index is checked, and if it is
@@ -406,10 +405,10 @@ namespace MftDbLib
                 // before any upgrade step.
                 if (CurrentDbVersion == 74 || CurrentDbVersion == 75 || CurrentDbVersion == 76)
                 {
-                    using (var Wrapper = ex.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+                    using (var Wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                     {
                         var Entities = Wrapper.MFTEntities;
-                        var IndexCount = ex.SqlQuery<int>(Entities, "SELECT COUNT(*) as index_count FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.FileStates') AND name='IX_RootGroupId_FileInstanceId' ");
+                        var IndexCount = SqlQuery<int>(Entities, "SELECT COUNT(*) as index_count FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.FileStates') AND name='IX_RootGroupId_FileInstanceId' ");
                         if (IndexCount.Count == 0 || IndexCount[0] == 0)
                         {
                             if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
@@ -418,7 +417,7 @@ namespace MftDbLib
                             }
                             var DBScriptFile = SPIBaseSource.cSPI.SPI_GetAppPath() + "DBInitialize.sql";
                             var DBScriptContents = File.ReadAllText(DBScriptFile);
-                            await ex.ExecuteSQLScriptAsync(DBScriptContents, Entities);
+                            await ExecuteSQLScriptAsync(DBScriptContents, Entities);
                         }
                     }
                 }
@@ -428,7 +427,7 @@ namespace MftDbLib
                 if (CurrentDbVersion != MftDb.CurrentMftDbVersion)
                 {
                     DateTime UpgradeStart = SPIBase.DBDateZero;
-                    UpgradeStart = ex.ControlValueGet("UpgradeStartTime", UpgradeStart);
+                    UpgradeStart = ControlValueGet("UpgradeStartTime", UpgradeStart);
                     if ((Options & ValidateDB_Options.AcceptPriorVersion) == 0)
                     {
                         if (UpgradeStart > DateTime.UtcNow.AddDays(-1) && !SPIBaseSource.cSPI.DebugMode)
@@ -440,37 +439,37 @@ namespace MftDbLib
                         // then resets the value to DBDateZero whether the upgrade succeeds or
                         // fails.
                         UpgradeStart = DateTime.UtcNow;
-                        ex.ControlValueSet("UpgradeStartTime", UpgradeStart);
+                        ControlValueSet("UpgradeStartTime", UpgradeStart);
                         CleanupUpgradeIfException = true;
                     }
 
                     // Each step runs only if the previous one reached its target version, so a
                     // step that returns false stops the chain and leaves the version mismatched.
-                    if (CurrentDbVersion == 66 && ex.ConvertDatabase66to67())
+                    if (CurrentDbVersion == 66 && ConvertDatabase66to67())
                     {
                         CurrentDbVersion = 67;
                     }
-                    if (CurrentDbVersion == 67 && ex.ConvertDatabase67to68())
+                    if (CurrentDbVersion == 67 && ConvertDatabase67to68())
                     {
                         CurrentDbVersion = 68;
                     }
-                    if (CurrentDbVersion == 68 && ex.ConvertDatabase68to69())
+                    if (CurrentDbVersion == 68 && ConvertDatabase68to69())
                     {
                         CurrentDbVersion = 69;
                     }
-                    if (CurrentDbVersion == 69 && ex.ConvertDatabase69to70())
+                    if (CurrentDbVersion == 69 && ConvertDatabase69to70())
                     {
                         CurrentDbVersion = 70;
                     }
-                    if (CurrentDbVersion == 70 && ex.ConvertDatabase70to71())
+                    if (CurrentDbVersion == 70 && ConvertDatabase70to71())
                     {
                         CurrentDbVersion = 71;
                     }
-                    if (CurrentDbVersion == 71 && ex.ConvertDatabase71to72())
+                    if (CurrentDbVersion == 71 && ConvertDatabase71to72())
                     {
                         CurrentDbVersion = 72;
                     }
-                    if (CurrentDbVersion == 72 && ex.ConvertDatabase72to73())
+                    if (CurrentDbVersion == 72 && ConvertDatabase72to73())
                     {
                         CurrentDbVersion = 73;
                     }
@@ -482,19 +481,19 @@ namespace MftDbLib
                         CurrentDbVersion = 74;
                         return ret;
                     }
-                    if (CurrentDbVersion == 74 && ex.ConvertDatabase74to75())
+                    if (CurrentDbVersion == 74 && ConvertDatabase74to75())
                     {
                         CurrentDbVersion = 75;
                     }
-                    if (CurrentDbVersion == 75 && ex.ConvertDatabase75to76())
+                    if (CurrentDbVersion == 75 && ConvertDatabase75to76())
                     {
                         CurrentDbVersion = 76;
                     }
-                    if (CurrentDbVersion == 76 && ex.ConvertDatabase76to77())
+                    if (CurrentDbVersion == 76 && ConvertDatabase76to77())
                     {
                         CurrentDbVersion = 77;
                     }
-                    if (CurrentDbVersion == 77 && ex.ConvertDatabase77to78())
+                    if (CurrentDbVersion == 77 && ConvertDatabase77to78())
                     {
                         CurrentDbVersion = 78;
                     }
@@ -508,7 +507,7 @@ namespace MftDbLib
                             // The lock on this database is released before another one is opened.
                             if (CleanupUpgradeIfException)
                             {
-                                ex.ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
+                                ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
                             }
                             CleanupUpgradeIfException = false;
                             Options |= ValidateDB_Options.ForcePrompt;
@@ -525,10 +524,10 @@ namespace MftDbLib
                 // Updating LastAccess keeps this config first in the MRU order and out of the
                 // one-year prune below.
                 DBConfigRec.LastAccess = DateTime.UtcNow;
-                ex.m_LastConfigOpened = DBConfigRec;
+                m_LastConfigOpened = DBConfigRec;
 
                 // When DbId is already set, hub identification and the config save are skipped.
-                if (ex.DbId != 0)
+                if (DbId != 0)
                 {
                     goto SkipDfsn;
                 }
@@ -538,7 +537,7 @@ namespace MftDbLib
                 // name, otherwise the first returned.
                 if (DBConfigRec.HubId == 0 || string.IsNullOrEmpty(DBConfigRec.HubName))
                 {
-                    using (var Wrapper = ex.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+                    using (var Wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                     {
                         var HubServers = Wrapper.MFTEntities.Servers.Where(s => s.HubId != 0).Select(s => new { s.ServerName, s.HubId }).ToList();
                         if (HubServers.Count == 0)
@@ -567,25 +566,25 @@ namespace MftDbLib
                     }
                 }
 
-                ex._HubId = DBConfigRec.HubId;
+                _HubId = DBConfigRec.HubId;
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubId set to {0:n0}", ex._HubId), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("HubId set to {0:n0}", _HubId), true, true);
                 }
 
-                using (var Wrapper = ex.CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
+                using (var Wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
                 {
                     var Entities = Wrapper.MFTEntities;
                     // A missing HubControl or Server record is fatal only without a UI; with a UI
                     // it shows an alert and the open continues.
-                    var HubRecord = Entities.HubControls.AsNoTracking().Where(h => h.HubId == ex.HubId).FirstOrDefault();
+                    var HubRecord = Entities.HubControls.AsNoTracking().Where(h => h.HubId == HubId).FirstOrDefault();
                     if (HubRecord == null)
                     {
                         if (g_WPFThemes == null)
                         {
-                            throw new System.ApplicationException(string.Format("Failed to find the HubControl record for HubId={0:n0}. ", ex.HubId));
+                            throw new System.ApplicationException(string.Format("Failed to find the HubControl record for HubId={0:n0}. ", HubId));
                         }
-                        g_WPFThemes.DisplayAlert(string.Format("Failed to find the HubControl record for HubId={0:n0}. ", ex.HubId), null, null, System.Windows.WindowStartupLocation.CenterOwner);
+                        g_WPFThemes.DisplayAlert(string.Format("Failed to find the HubControl record for HubId={0:n0}. ", HubId), null, null, System.Windows.WindowStartupLocation.CenterOwner);
                     }
                     else
                     {
@@ -594,31 +593,31 @@ namespace MftDbLib
                         {
                             if (g_WPFThemes == null)
                             {
-                                throw new System.ApplicationException(string.Format("Failed to find the Server record for ServerId={0:n0} for HubId={1:n0}. ", HubRecord.ServerId, ex.HubId));
+                                throw new System.ApplicationException(string.Format("Failed to find the Server record for ServerId={0:n0} for HubId={1:n0}. ", HubRecord.ServerId, HubId));
                             }
-                            g_WPFThemes.DisplayAlert(string.Format("Failed to find the Server record for ServerId={0:n0} for HubId={1:n0}. ", HubRecord.ServerId, ex.HubId), null, null, System.Windows.WindowStartupLocation.CenterOwner);
+                            g_WPFThemes.DisplayAlert(string.Format("Failed to find the Server record for ServerId={0:n0} for HubId={1:n0}. ", HubRecord.ServerId, HubId), null, null, System.Windows.WindowStartupLocation.CenterOwner);
                         }
                         else
                         {
-                            ex._HubName = ServerRecord.ServerName;
+                            _HubName = ServerRecord.ServerName;
                             // The server's HubId is realigned to the selected hub and saved.
-                            if (ServerRecord.HubId != ex.HubId)
+                            if (ServerRecord.HubId != HubId)
                             {
                                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                                 {
-                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Changing HubId={0} to {1} for ServerId={2:n0}, {3}", ServerRecord.HubId, ex.HubId, ServerRecord.ServerId, ServerRecord.ServerName), true, true);
+                                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Changing HubId={0} to {1} for ServerId={2:n0}, {3}", ServerRecord.HubId, HubId, ServerRecord.ServerId, ServerRecord.ServerName), true, true);
                                 }
-                                ServerRecord.HubId = ex.HubId;
-                                await ex.SaveChangesAsync(Entities);
+                                ServerRecord.HubId = HubId;
+                                await SaveChangesAsync(Entities);
                             }
                         }
                     }
                 }
 
                 // Saves the config file, including the updated LastAccess and hub fields.
-                ex.SaveMFTDbConfig();
+                SaveMFTDbConfig();
             SkipDfsn:;
-                if ((ex.DBProviderConnectionString ?? string.Empty).Length == 0)
+                if ((DBProviderConnectionString ?? string.Empty).Length == 0)
                 {
                     throw new System.ApplicationException("You cannot access the database before setting DBProviderConnectionString.");
                 }
@@ -630,9 +629,9 @@ namespace MftDbLib
                 {
                     Row.Delete();
                 }
-                ex.SaveMFTDbConfig();
+                SaveMFTDbConfig();
 
-                if (ex.DbMRUList != null)
+                if (DbMRUList != null)
                 {
                     // The MRU list is rebuilt newest first with 1-based ordinals, and the current
                     // hub's entry takes the hub name read from the database.
@@ -650,16 +649,16 @@ namespace MftDbLib
                         SQLInstanceName = m.SQLInstanceName
                     }).ToList();
 
-                    ex.DbMRUList.Clear();
+                    DbMRUList.Clear();
                     for (int i = 1; i <= MRUList.Count; i++)
                     {
                         var Mru = MRUList[i - 1];
-                        if (Mru.HubId == ex.HubId)
+                        if (Mru.HubId == HubId)
                         {
-                            Mru.HubName = ex.HubName;
+                            Mru.HubName = HubName;
                         }
                         Mru.Ordinal = i;
-                        ex.DbMRUList.Add(Mru);
+                        DbMRUList.Add(Mru);
                     }
                 }
                 DBConfigRec = null;
@@ -679,13 +678,13 @@ namespace MftDbLib
                 // The upgrade lock is reset while the upgraded database is still the one open.
                 if (CleanupUpgradeIfException)
                 {
-                    ex.ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
+                    ControlValueSet("UpgradeStartTime", SPIBase.DBDateZero);
                 }
                 // On failure the caller's original connection string is restored and the error is
                 // written to the event log.
                 if (ret != null)
                 {
-                    ex.DBProviderConnectionString = TempConnString;
+                    DBProviderConnectionString = TempConnString;
                     using (var te = new SPIBaseW(SPIBaseSource.cSPI))
                     {
                         te.SPI_LogEvent(ret.ToString(), System.Diagnostics.EventLogEntryType.Error);
