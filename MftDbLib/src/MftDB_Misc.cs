@@ -103,10 +103,9 @@ namespace MftDbLib
                     {
                         SPIBaseSource.cSPI.cSPILog.InsertMsg("Opening the last database accessed. ", true, true);
                     }
-                    MftDBConfig.DBConfigDataTable ConfigTable = MftDBDataSet.DBConfig;
                     // Without an MRU item the config with the newest LastAccess is used; an empty
                     // table yields null.
-                    DBConfigRec = ConfigTable.OrderByDescending<MftDBConfig.DBConfigRow, DateTime>(m => m.LastAccess).FirstOrDefault();
+                    DBConfigRec = MftDBDataSet.DBConfig.OrderByDescending(m => m.LastAccess).FirstOrDefault();
                 }
                 if (DBConfigRec == null)
                 {
@@ -197,8 +196,7 @@ namespace MftDbLib
                             MatchValue = string.Format("CN={0}, O=Example Vendor", CertSubject);
                         }
                         StoreLocation StoreId = StoreLocation.LocalMachine;
-                        var MatchTypeValue = MatchType;
-                        var CertObject = CertificateCreator.FindCert(StoreId, MatchValue, MatchTypeValue);
+                        var CertObject = CertificateCreator.FindCert(StoreId, MatchValue, MatchType);
                         if (CertObject == null)
                         {
                             if ((Options & ValidateDB_Options.PromptOnError) != 0)
@@ -294,8 +292,7 @@ namespace MftDbLib
                     // Only severity class 20 or higher, which covers connection-level failures,
                     // can be retried, and unattended runs only until the four minute deadline.
                     // Other exception types are never retried.
-                    bool RetryAllowed = sqlEx.Class >= 20 && ((Options & ValidateDB_Options.PromptOnError) != 0 || DateTime.UtcNow < SqlRetryAfter);
-                    SqlRetryAllowed = RetryAllowed;
+                    SqlRetryAllowed = sqlEx.Class >= 20 && ((Options & ValidateDB_Options.PromptOnError) != 0 || DateTime.UtcNow < SqlRetryAfter);
                 }
                 catch (Exception ex)
                 {
@@ -670,7 +667,7 @@ namespace MftDbLib
             }
             catch (System.Exception e)
             {
-                ret = new SPIException(SPIBaseSource.cSPI, true, e as System.Exception, 0, "Unable to open the MFT database. ", SPIBase.EventSeverity.SPI_SEV_NOTICE, SPIBase.EventCategory.SPI_CAT_SQL);
+                ret = new SPIException(SPIBaseSource.cSPI, true, e, 0, "Unable to open the MFT database. ", SPIBase.EventSeverity.SPI_SEV_NOTICE, SPIBase.EventCategory.SPI_CAT_SQL);
                 goto FuncExit;
             }
             finally
