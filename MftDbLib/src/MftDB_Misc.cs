@@ -376,17 +376,17 @@ namespace MftDbLib
                         }
                     }
                     DlgAgentCredentials.Owner = ParentWindow;
-                    string PartExternalUser = "";
-                    string PartExternalPass = "";
+                    string AgentAccount = "";
+                    string AgentPass = "";
                     // These are only initial values for the by-ref arguments; the credentials
                     // dialog may replace them.
-                    X509FindType PartExternalCertFindType = X509FindType.FindByTimeNotYetValid;
-                    string PartExternalCertMatchValue = "";
-                    PartExternalPass = DlgAgentCredentials.GetCredentials(ref PartExternalUser, ref PartExternalCertFindType, ref PartExternalCertMatchValue);
+                    X509FindType AgentCertFindType = X509FindType.FindByTimeNotYetValid;
+                    string AgentCertMatchValue = "";
+                    AgentPass = DlgAgentCredentials.GetCredentials(ref AgentAccount, ref AgentCertFindType, ref AgentCertMatchValue);
 
                     await CreateNewDatabaseAsync(DBConfigRec.SQLInstanceName, DBConfigRec.DatabaseName, "",
                         UserId, Password, DBConfigRec.FailoverPartner,
-                        PartExternalUser, PartExternalPass, PartExternalCertFindType, PartExternalCertMatchValue);
+                        AgentAccount, AgentPass, AgentCertFindType, AgentCertMatchValue);
                     DBProviderConnectionString = BldSql.ConnectionString;
                     CurrentDbVersion = MftDb.CurrentMftDbVersion;
                 }
@@ -526,7 +526,7 @@ namespace MftDbLib
                 // When DbId is already set, hub identification and the config save are skipped.
                 if (DbId != 0)
                 {
-                    goto SkipDfsn;
+                    goto SkipHubSetup;
                 }
 
                 // Hub choice: no hub servers means the local computer name with HubId unchanged,
@@ -613,7 +613,7 @@ namespace MftDbLib
 
                 // Saves the config file, including the updated LastAccess and hub fields.
                 SaveMFTDbConfig();
-            SkipDfsn:;
+            SkipHubSetup:;
                 if ((DBProviderConnectionString ?? string.Empty).Length == 0)
                 {
                     throw new System.ApplicationException("You cannot access the database before setting DBProviderConnectionString.");
