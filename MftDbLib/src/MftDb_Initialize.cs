@@ -96,10 +96,10 @@ namespace MftDbLib
         /// </summary>
         public string ControlValueGet(string ItemName, string DefaultValue)
         {
-            string ControlValueGetRet = null;
+            string Result = null;
             int RoutineIdx = 0;
 
-            ControlValueGetRet = DefaultValue;
+            Result = DefaultValue;
             try
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
@@ -110,16 +110,16 @@ namespace MftDbLib
                 {
                     MftEntities EntitiesContext = Entities.MFTEntities;
 
-                    ControlValueGetRet = EntityHelper.ExecuteLinqQuery(() =>
+                    Result = EntityHelper.ExecuteLinqQuery(() =>
                         (from i in EntitiesContext.SPI_Controls
                          where i.ItemName == ItemName
                          select i.StringValue).FirstOrDefault(), "ControlValueGet");
 
                     // A stored empty string counts the same as a missing row and returns
                     // DefaultValue, so an empty value cannot be read back through this overload.
-                    if ((ControlValueGetRet ?? "").Length == 0)
+                    if ((Result ?? "").Length == 0)
                     {
-                        ControlValueGetRet = DefaultValue;
+                        Result = DefaultValue;
                     }
                 }
             }
@@ -132,13 +132,13 @@ namespace MftDbLib
             {
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, Result), true, true);
                 }
 
                 SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
-            return ControlValueGetRet;
+            return Result;
         }
 
         /// <summary>
@@ -199,10 +199,10 @@ namespace MftDbLib
         /// </summary>
         public int ControlValueGet(string ItemName, int DefaultValue)
         {
-            int ControlValueGetRet = 0;
+            int Result = 0;
             int RoutineIdx = 0;
 
-            ControlValueGetRet = DefaultValue;
+            Result = DefaultValue;
             try
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
@@ -220,13 +220,13 @@ namespace MftDbLib
                     // BigIntValue even when the item was saved as text.
                     if (DBValue == null)
                     {
-                        ControlValueGetRet = DefaultValue;
+                        Result = DefaultValue;
                     }
                     else
                     {
                         // Convert.ToInt32 throws OverflowException when BigIntValue is outside the
                         // Int32 range, for example 3,000,000,000.
-                        ControlValueGetRet = Convert.ToInt32(DBValue.BigIntValue);
+                        Result = Convert.ToInt32(DBValue.BigIntValue);
                     }
                 }
             }
@@ -239,13 +239,13 @@ namespace MftDbLib
             {
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1:n0}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1:n0}", ItemName, Result), true, true);
                 }
 
                 SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
-            return ControlValueGetRet;
+            return Result;
         }
 
         /// <summary>
@@ -253,10 +253,10 @@ namespace MftDbLib
         /// </summary>
         public bool ControlValueGet(string ItemName, bool DefaultValue)
         {
-            bool ControlValueGetRet = false;
+            bool Result = false;
             int RoutineIdx = 0;
 
-            ControlValueGetRet = DefaultValue;
+            Result = DefaultValue;
             try
             {
                 RoutineIdx = SPIBaseSource.cSPI.SPIEnter(ModuleName + ".ControlValueGet", SPIBase.EnterExitTraceLevels.Module);
@@ -272,12 +272,12 @@ namespace MftDbLib
                        "DBValue");
                     if (DBValue == null)
                     {
-                        ControlValueGetRet = DefaultValue;
+                        Result = DefaultValue;
                     }
                     else
                     {
                         // Any nonzero BigIntValue reads as true and zero reads as false.
-                        ControlValueGetRet = Convert.ToBoolean(DBValue.BigIntValue);
+                        Result = Convert.ToBoolean(DBValue.BigIntValue);
                     }
                 }
             }
@@ -290,13 +290,13 @@ namespace MftDbLib
             {
                 if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
                 {
-                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, ControlValueGetRet), true, true);
+                    SPIBaseSource.cSPI.cSPILog.InsertMsg(string.Format("Item={0} returned as {1}", ItemName, Result), true, true);
                 }
 
                 SPIBaseSource.cSPI.SPIExit(RoutineIdx);
             }
 
-            return ControlValueGetRet;
+            return Result;
         }
 
         /// <summary>
@@ -587,19 +587,19 @@ namespace MftDbLib
                     EntitiesContext.FtpProfiles.Add(ftpProfile);
                     await SaveChangesAsync(EntitiesContext);
 
-                    var tempArchiveRuleSet = new ArchiveRule()
+                    var tempArchiveRule = new ArchiveRule()
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterUser = SPIBaseW.UserAndMachineNames,
                         ArchiveRuleId = Guid.Empty,
                         ArchiveRuleName = "(Dummy)"
                     };
-                    EntitiesContext.ArchiveRules.Add(tempArchiveRuleSet); // Save to get an Id
+                    EntitiesContext.ArchiveRules.Add(tempArchiveRule); // Save to get an Id
                     await SaveChangesAsync(EntitiesContext);
 
                     // This root path refers to Guid.Empty rule set, schedule and backup root and
                     // to volume 0, so it is saved after the dummy rule set and volume.
-                    var tempValues = new RootPath()
+                    var tempRootPath = new RootPath()
                     {
                         AlterDate = DateTime.UtcNow,
                         AlterUser = SPIBaseW.UserAndMachineNames,
@@ -623,7 +623,7 @@ namespace MftDbLib
                         StorageType = 0,
                         VolumeId = 0,
                     };
-                    EntitiesContext.RootPaths.Add(tempValues); // Save to get an Id
+                    EntitiesContext.RootPaths.Add(tempRootPath); // Save to get an Id
                     await SaveChangesAsync(EntitiesContext);
 
                     var aGrp = new DesktopFolder()
