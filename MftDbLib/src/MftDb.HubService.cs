@@ -120,7 +120,7 @@ namespace MftDbLib
 					newServer.AlterDate = DateTime.UtcNow;
 					newServer.AlterHubId = 0;
 					newServer.AlterUser = UserAndMachineNames;
-					newServer.CertFindType = 7;
+					newServer.CertFindType = (int)X509FindType.FindByTimeNotYetValid;
 					newServer.CertMatchValue = "";
 					newServer.ClientId = "";
 					newServer.DateChecked = LandaRia.SPIBase.DBDateZero;

@@ -514,7 +514,7 @@ namespace MftDbLib
                         AlterDate = DateTime.UtcNow,
                         AlterHubId = 0,
                         AlterUser = SPIBaseW.UserAndMachineNames,
-                        CertFindType = 7,
+                        CertFindType = (int)X509FindType.FindByTimeNotYetValid,
                         CertMatchValue = "",
                         ClientId = "",
                         DateChecked = SPIBase.DBDateZero,
