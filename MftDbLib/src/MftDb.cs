@@ -25,7 +25,7 @@ public partial class MftDb
     /// </summary>
     internal static string DisplayableConnectionString(string ConnectionString)
     {
-        string DisplayableConnectionString = null;
+        string Result = null;
         int pos;
         ConnectionString = ConnectionString ?? "";
         // The password segment is taken out wherever it stands, so it never reaches the result.
@@ -43,23 +43,23 @@ public partial class MftDb
         // A match at position 0 means the credentials start the string, so nothing comes before
         // the placeholder.
         if (pos > 0)
-            DisplayableConnectionString = ConnectionString.Substring(0, pos);
+            Result = ConnectionString.Substring(0, pos);
         else
-            DisplayableConnectionString = "";
-        DisplayableConnectionString = DisplayableConnectionString + "(SQL credentials);";
+            Result = "";
+        Result = Result + "(SQL credentials);";
 
         // The text is cut at the semicolon ending the user id segment; the password is already
         // gone.
         pos = ConnectionString.IndexOf(";", pos);
         if (pos > 0)
         {
-            checked { ++pos; }
+            pos++;
             // If the string ends right after a semicolon, nothing follows, so the placeholder
             // alone ends the result.
-            if (pos >= ConnectionString.Length) return DisplayableConnectionString;
-            DisplayableConnectionString = DisplayableConnectionString + ConnectionString.Substring(pos);
+            if (pos >= ConnectionString.Length) return Result;
+            Result = Result + ConnectionString.Substring(pos);
         }
-        return DisplayableConnectionString;
+        return Result;
     }
 
     internal SPICryptoLib.SPICrypto cCrypto = new SPICryptoLib.SPICrypto(false);
@@ -97,7 +97,7 @@ public partial class MftDb
         }
         catch (Exception ex)
         {
-            if ((g_WPFThemes != null))
+            if (g_WPFThemes != null)
                 g_WPFThemes.DebugNotify(ex);
         }
         finally
@@ -148,7 +148,7 @@ public partial class MftDb
                     DatabaseName = m.DatabaseName, DBConfigId = m.DBConfigId, HubId = m.HubId, HubName = m.HubName, LastAccess = m.LastAccess, Ordinal = 0, Register1 = m.Register1, Register2 = m.Register2, SqlOnlyForHub = m.SqlOnlyForHub, SQLInstanceName = m.SQLInstanceName}).ToList();
                 // Ordinals are 1-based in most-recent-first order. With three rows, the newest
                 // gets 1 and the oldest gets 3.
-                for (int i = 1, loopTo = DbMRUItemsWithOrdinal.Count; i <= loopTo; i++)
+                for (int i = 1; i <= DbMRUItemsWithOrdinal.Count; i++)
                     DbMRUItemsWithOrdinal[i - 1].Ordinal = i;
                 _DbMRUList = new ObservableCollection<DbMRUItem>(DbMRUItemsWithOrdinal);
             }
@@ -251,7 +251,7 @@ public partial class MftDb
     /// </summary>
     public MFTEntitiesWrapper CreateMftEntitiesWrapper(IsolationLevel IsolationLevel = IsolationLevel.ReadCommitted, int DeadlockPriority = 0, bool SuspendExecutionStrategy = false)
     {
-        MFTEntitiesWrapper EntitiesContext = default;
+        MFTEntitiesWrapper ew = default;
         if ((_EntityConnectionString ?? "") == "")
         {
             if ((DBProviderConnectionString ?? "") == "")
@@ -265,30 +265,30 @@ public partial class MftDb
             _EntityConnectionString = EntityConnectionBuilder.ConnectionString;
         }
 
-        EntitiesContext = new MFTEntitiesWrapper(_EntityConnectionString);
+        ew = new MFTEntitiesWrapper(_EntityConnectionString);
 
         // Add trace if SQLMftEntitiesContext detail level is entered
         if (SPIBaseSource.cSPI.cSPILog.LogIsActive && (SPIBaseSource.cSPI.cSPILog.DetailLevel & 65536) != 0)
-            EntitiesContext.MFTEntities.Database.Log = TraceDBLog;
-        EntitiesContext.MFTEntities.Database.CommandTimeout = DefaultTimeout;
+            ew.MFTEntities.Database.Log = TraceDBLog;
+        ew.MFTEntities.Database.CommandTimeout = DefaultTimeout;
 
         if (DeadlockPriority != 0)
-            SetDeadlockPriority(DeadlockPriority, EntitiesContext.MFTEntities);
+            SetDeadlockPriority(DeadlockPriority, ew.MFTEntities);
         if (IsolationLevel != IsolationLevel.ReadCommitted)
-            SetIsolationLevel(IsolationLevel, EntitiesContext.MFTEntities);
+            SetIsolationLevel(IsolationLevel, ew.MFTEntities);
 
         SPIEntityHelperLib.SPIEntityConfiguration.SuspendExecutionStrategy = SuspendExecutionStrategy;
 
         if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
             SPIBaseSource.cSPI.cSPILog.InsertMsg("DbId=" + DbId.ToString("n0") + ", NumActiveContexts=" + MFTEntitiesWrapper.NumActiveContexts.ToString("n0") + ", DefaultTimeout=" + DefaultTimeout.ToString("n0") + ", DeadlockPriority=" + DeadlockPriority.ToString("n0") + ", SuspendExecutionStrategy=" + SuspendExecutionStrategy + ", IsolationLevel=" + IsolationLevel, true, true);
-        return EntitiesContext;
+        return ew;
     }
 
     public void SetDeadlockPriority(int DeadlockPriority, MftEntities EntitiesContext)
     {
         // The integer is turned into text and sent to the server as a SET DEADLOCK_PRIORITY
         // statement.
-        ExecuteSqlCommand(EntitiesContext, "SET DEADLOCK_PRIORITY " + (DeadlockPriority.ToString()) + "");
+        ExecuteSqlCommand(EntitiesContext, "SET DEADLOCK_PRIORITY " + DeadlockPriority.ToString());
     }
 
     /// <summary>
