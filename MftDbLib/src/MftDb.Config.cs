@@ -30,7 +30,7 @@ namespace MftDbLib
                 // The shared folder is read once and cached. MftDBConfigPath joins it to the file
                 // name with no separator, so the value is expected to end with a path separator.
                 if (_MftDBConfigFolder == null)
-                    _MftDBConfigFolder = cSPI.SharedDataFolderForProductVersion; ;
+                    _MftDBConfigFolder = cSPI.SharedDataFolderForProductVersion;
                 return _MftDBConfigFolder;
             }
         }
@@ -99,7 +99,7 @@ namespace MftDbLib
                 if (DbId != 0)
                 {   // Messages for this are already handled upstream
                     if (cSPI.cSPILog.LogIsActive)
-                        cSPI.cSPILog.InsertMsg($"Ignoring request for ", true, true);
+                        cSPI.cSPILog.InsertMsg("Ignoring request for ", true, true);
                     // A non-zero DbId returns before any dataset is built or handed on, so neither
                     // UpdateConfiguration nor ReplaceDataset runs for that instance.
                     return;
@@ -116,9 +116,9 @@ namespace MftDbLib
                     // Build Dataset should save Dataset or ControlValue 
                     ControlValueSet("DatabaseGUID", DBGUID.ToString("B"));
                 }
-                using (MFTEntitiesWrapper mFTEntities = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTEntitiesWrapper ew = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    var EntitiesContext = mFTEntities.MFTEntities;
+                    var EntitiesContext = ew.MFTEntities;
                     string DBDescription = $"{EntitiesContext.Database.Connection.Database} on {EntitiesContext.Database.Connection.DataSource}";
 
                     DBAgentConfig.SourceDatabasesRow dbItem = clsConfig.SourceDatabases.FindByDBGUID(DBGUID);
@@ -147,7 +147,7 @@ namespace MftDbLib
                     // holds only the servers in the Servers table for this program.
                     if (ForClient)
                     {
-                        // Servicve does not read connection to server table, only uses it for config services
+                        // Service does not read connection to server table, only uses it for config services
                         var RoutingServers = EntityHelper.ExecuteLinqQuery(() =>
                         {
                             return (from cn in EntitiesContext.AgentConnections
@@ -158,7 +158,7 @@ namespace MftDbLib
                         }, "RoutingServers");
 
                         foreach (Server RoutingServer in RoutingServers)
-                        {   /// Add if we don't already have a server matching this routing server, for server to config its connection
+                        {   // Add if we don't already have a server matching this routing server, for server to config its connection
                             // FirstOrDefault on an empty sequence of bool gives false, so the
                             // routing server is added only when no entry with its ServerId is
                             // already in Servers, which avoids a duplicate ServiceConfigs row.
@@ -171,7 +171,7 @@ namespace MftDbLib
                             }
                         }
                     }
-                    /// ServiceConfigs depdent on Servers 
+                    // ServiceConfigs dependent on Servers 
                     foreach (Server ServerItem in Servers)
                     {
                         Guid ServiceConfigGUID;
@@ -261,7 +261,7 @@ namespace MftDbLib
                             Guid DestServiceConfigGuid = BuildDBConfigDataset_SavedServiceConfigIds[cfgItem.DestAgentId];
                             Guid RouteServiceConfigGuid = BuildDBConfigDataset_SavedServiceConfigIds[cfgItem.RoutingAgentId];
                             var newItem = clsConfig.AgentConnections.NewAgentConnectionsRow();
-                            /// Relationship to Server ignored for DB published server config
+                            // Relationship to Server ignored for DB published server config
                             newItem.AccessName = cfgItem.AccessName;
                             newItem.AlterDate = cfgItem.AlterDate;
                             newItem.BestBytesPerMS = cfgItem.BestBytesPerMS;
@@ -323,7 +323,7 @@ namespace MftDbLib
         }
 
         public Int32 ExecuteSqlCommand(MftEntities EntitiesContext, string sql, params Object[] parameters)
-        { // This label is good for debug trace, but fo calling ExecuteSQLCommandAsync, need to know the routine that called that for go to line to work
+        { // This label is good for debug trace, but for calling ExecuteSQLCommandAsync, need to know the routine that called that for go to line to work
             string CallerStackFrame = SPIBase.StackFrame(true, 2); 
             return SPIEntityHelperLib.EntityHelper.ExecuteSqlCommand(EntitiesContext, sql, DBProviderConnectionString, CallerStackFrame, parameters);
         }
@@ -345,9 +345,9 @@ namespace MftDbLib
             {
                 iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
-                using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTEntitiesWrapper ew = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    var EntitiesContext = mFTEntites.MFTEntities;
+                    var EntitiesContext = ew.MFTEntities;
                     // A 600-second timeout allows long bulk updates. The wrapper is disposed at
                     // the end of the using block, so the timeout applies only to this context.
                     EntitiesContext.Database.CommandTimeout = 600;
@@ -400,9 +400,9 @@ namespace MftDbLib
             {   // Add ChangeLogs, ServerUsages with defaults
                 iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
-                using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTEntitiesWrapper ew = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    var EntitiesContext = mFTEntites.MFTEntities;
+                    var EntitiesContext = ew.MFTEntities;
                     EntitiesContext.Database.CommandTimeout = 600;
 
                     // The drops expect the old indexes and table to exist. If one is missing, the
@@ -491,9 +491,9 @@ namespace MftDbLib
             {   // Drop and re-add ChangeLogs
                 iStartIndex = cSPI.SPIEnter(ModuleName + "." + System.Reflection.MethodBase.GetCurrentMethod().Name, SPIBase.EnterExitTraceLevels.MethodDetail);
 
-                using (MFTEntitiesWrapper mFTEntites = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
+                using (MFTEntitiesWrapper ew = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
                 {
-                    var EntitiesContext = mFTEntites.MFTEntities;
+                    var EntitiesContext = ew.MFTEntities;
                     EntitiesContext.Database.CommandTimeout = 600;
 
                     // These drop the indexes that 67to68 created, by the same names, before the
