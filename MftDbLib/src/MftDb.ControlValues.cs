@@ -548,20 +548,20 @@ namespace MftDbLib
                 string sqlToWork = "";
                 foreach (string LineValue in lines)
                 {
-                    string r = LineValue.Trim();
-                    if (r.StartsWith("/*")) continue;
-                    if (r.StartsWith("--")) continue;
-                    if (r.Length == 0) continue;
+                    string TrimmedLine = LineValue.Trim();
+                    if (TrimmedLine.StartsWith("/*")) continue;
+                    if (TrimmedLine.StartsWith("--")) continue;
+                    if (TrimmedLine.Length == 0) continue;
                     // Text from the first -- onward is removed wherever it occurs after the first
                     // character, including inside quoted strings.
-                    int pp = r.IndexOf("--");
-                    if (pp > 0)
+                    int CommentPos = TrimmedLine.IndexOf("--");
+                    if (CommentPos > 0)
                     {
-                        r = r.Substring(0, pp);
+                        TrimmedLine = TrimmedLine.Substring(0, CommentPos);
                     }
                     // Any trimmed line beginning with GO ends the current batch. Nothing else on
                     // that line is kept.
-                    if (r.StartsWith("GO"))
+                    if (TrimmedLine.StartsWith("GO"))
                     {
                         if (sqlToWork.Length > 0)
                         {
@@ -581,7 +581,7 @@ namespace MftDbLib
                         // Lines are joined with a space instead of a newline, so each batch is
                         // sent as a single line. This is why trailing -- comments must be cut
                         // first: otherwise they would swallow the rest of the batch.
-                        sqlToWork = sqlToWork + " " + r;
+                        sqlToWork = sqlToWork + " " + TrimmedLine;
                     }
                 }
                 // The script need not end with GO. Whatever remains after the last separator is
@@ -676,8 +676,7 @@ namespace MftDbLib
                 {
                     if (Mod11)
                     {
-                        long iResult = CheckDigitMod11Next(LastNumAllocated);
-                        Result = iResult;
+                        Result = CheckDigitMod11Next(LastNumAllocated);
                     }
                     else
                     {
@@ -690,7 +689,7 @@ namespace MftDbLib
                     }
                 }
 
-                // If in this loop more than once then optimistic currency issue detected
+                // If in this loop more than once then optimistic concurrency issue detected
                 while (DoExit == false)
                 {
                     using (MFTEntitiesWrapper ew = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted))
