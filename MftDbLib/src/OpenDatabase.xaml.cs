@@ -311,9 +311,9 @@ namespace MftDbLib
       /// </summary>
       private void EnableControls()
       {
-         cmdContinue.IsEnabled = Convert.ToBoolean( ( txtDbName.Text ?? string.Empty ).Trim( ' ' ).Length > 0 &&
+         cmdContinue.IsEnabled = ( txtDbName.Text ?? string.Empty ).Trim( ' ' ).Length > 0 &&
             ( txtServerName.Text ?? string.Empty ).Trim( ' ' ).Length > 0 &&
-            ( m_CreatingDB ? ( txtDBPath.Text ?? string.Empty ).Trim( ' ' ).ToLower().EndsWith( ".mdf" ) : true ) );
+            ( m_CreatingDB ? ( txtDBPath.Text ?? string.Empty ).Trim( ' ' ).ToLower().EndsWith( ".mdf" ) : true );
          // The path panel is shown only in create mode, so m_CreatingDB must be set before this
          // call.
          if( m_CreatingDB )
@@ -617,7 +617,7 @@ namespace MftDbLib
             {
                m_ConfigToReturn = MftDb.MftDBDataSet.DBConfig.NewDBConfigRow();
                m_ConfigToReturn.HubName = MachineName.LocalMachine.ComputerName;
-               m_ConfigToReturn.HubId = ( int )0;
+               m_ConfigToReturn.HubId = 0;
             }
             if( m_CreatingDB )
             {
@@ -914,11 +914,10 @@ namespace MftDbLib
                m_ConfigToReturn = MftDb.MftDBDataSet.DBConfig.NewDBConfigRow();
                m_ConfigToReturn.DatabaseName = txtDbName.Text;
                m_ConfigToReturn.SQLInstanceName = txtServerName.Text;
-               m_ConfigToReturn.FailoverPartner = ( txtFailServerName.Text );
+               m_ConfigToReturn.FailoverPartner = txtFailServerName.Text;
                m_ConfigToReturn.HubId = 0;
-               m_ConfigToReturn.HubName = "";
                m_ConfigToReturn.DBConfigId = Guid.NewGuid();
-               m_ConfigToReturn.Flags = (int)0;
+               m_ConfigToReturn.Flags = 0;
                m_ConfigToReturn.HubName = MachineName.LocalMachine.ComputerName;
                m_ConfigToReturn.SqlOnlyForHub = true;
                m_ConfigToReturn.LastAccess = DateTime.UtcNow;
