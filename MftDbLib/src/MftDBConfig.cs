@@ -5,7 +5,7 @@ namespace MftDbLib
 {
     /// <summary>
     /// The database configuration file (MFTDbConfig.xml): one DBConfig row per database this
-    /// computer has opened. Typed by hand with only the members the code uses.
+    /// computer has opened.
     /// </summary>
     public class MftDBConfig : DataSet
     {
