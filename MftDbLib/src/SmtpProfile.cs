@@ -54,8 +54,8 @@ namespace MftDbLib
       sb.AppendFormat("SenderName={0}", SenderName);
       sb.AppendFormat(", SenderAddress={0}", SenderAddress);
       sb.AppendFormat(", ReplyAddress={0}", ReplyAddress);
-      // unchecked cast shows Flags by enum name, or the raw number when bits have no name.
-      sb.AppendFormat(", Flags={0}", unchecked((MFTEnums.SmtpProfile_Flags)Flags));
+      // The cast shows Flags by enum name, or the raw number when bits have no name.
+      sb.AppendFormat(", Flags={0}", (MFTEnums.SmtpProfile_Flags)Flags);
 
       sb.AppendLine();
       sb.Append("    ");

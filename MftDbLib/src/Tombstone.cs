@@ -43,11 +43,11 @@ namespace MftDbLib
       sb.AppendLine();
       sb.Append("    ");
       // The short widens to the enum; values outside its names print as numbers.
-      sb.AppendFormat("DeleteType={0}", unchecked((MFTEnums.Tombstone_DeleteTypes)this.DeleteType));
+      sb.AppendFormat("DeleteType={0}", (MFTEnums.Tombstone_DeleteTypes)this.DeleteType);
       sb.AppendFormat(", Description='{0}'", Description);
       // DeleteDate is shown converted to local time, which assumes it holds UTC or Unspecified.
       sb.AppendFormat(", DeleteDate.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}", DeleteDate.ToLocalTime());
-      sb.AppendFormat(", Flags={0}", unchecked((MFTEnums.Tombstone_Flags)Flags));
+      sb.AppendFormat(", Flags={0}", (MFTEnums.Tombstone_Flags)Flags);
 
       return sb.ToString();
       }

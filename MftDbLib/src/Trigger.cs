@@ -54,8 +54,7 @@ namespace MftDbLib
 
       sb.AppendLine();
       sb.Append("    ");
-      // unchecked lets any int pass into the flag enum without throwing.
-      sb.AppendFormat("Flags={0}", unchecked((MFTEnums.Trigger_Flags)Flags));
+      sb.AppendFormat("Flags={0}", (MFTEnums.Trigger_Flags)Flags);
       sb.AppendFormat(", AlterHubId={0:n0}", AlterHubId);
       sb.AppendFormat(", AlterDate={0:yyyy-MM-dd HH:mm:ss}", AlterDate);
       sb.AppendFormat(", AlterUser={0}", AlterUser);

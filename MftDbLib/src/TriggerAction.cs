@@ -72,12 +72,12 @@ namespace MftDbLib
       sb.Append("    ");
       sb.AppendFormat("ActionDelay={0:n0}", ActionDelay);
       sb.AppendFormat(", PriorityAdjust={0:n0}", PriorityAdjust);
-      sb.AppendFormat(", Flags={0}", unchecked((MFTEnums.TriggerAction_Flags)Flags));
+      sb.AppendFormat(", Flags={0}", (MFTEnums.TriggerAction_Flags)Flags);
 
       sb.AppendLine();
       sb.Append("    ");
       // Flags2 maps to its own enum, separate from Flags.
-      sb.AppendFormat("Flags2={0}", unchecked((MFTEnums.TriggerAction_Flags2)Flags2));
+      sb.AppendFormat("Flags2={0}", (MFTEnums.TriggerAction_Flags2)Flags2);
       sb.AppendFormat(", AlterHubId={0:n0}", AlterHubId);
       sb.AppendFormat(", AlterDate={0:yyyy-MM-dd HH:mm:ss}", AlterDate);
       sb.AppendFormat(", AlterUser={0}", AlterUser);

@@ -54,8 +54,7 @@ namespace MftDbLib
       sb.AppendFormat(", BigIntId2={0:n0}", BigIntId2);
 
       sb.AppendLine();
-      // AppendFormat with no placeholders here only adds the four-space indent.
-      sb.AppendFormat("    ");
+      sb.Append("    ");
       sb.AppendFormat("TriggerStartTime.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}", TriggerStartTime.ToLocalTime());
       sb.AppendFormat(", TriggeredTime.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}", TriggeredTime.ToLocalTime());
       sb.AppendFormat(", FilterDate.ToLocalTime={0:yyyy-MM-dd HH:mm:ss}", FilterDate.ToLocalTime());
@@ -68,7 +67,7 @@ namespace MftDbLib
 
       sb.AppendLine();
       sb.Append("    ");
-      sb.AppendFormat("Flags={0}", unchecked((MFTEnums.TriggerEvent_Flags)Flags));
+      sb.AppendFormat("Flags={0}", (MFTEnums.TriggerEvent_Flags)Flags);
       sb.AppendFormat(", AlterHubId={0:n0}", AlterHubId);
       sb.AppendFormat(", AlterDate={0:yyyy-MM-dd HH:mm:ss}", AlterDate);
       sb.AppendFormat(", AlterUser={0}", AlterUser);

@@ -47,7 +47,7 @@ namespace MftDbLib
 
       sb.AppendLine();
       sb.Append("    ");
-      sb.AppendFormat("Flags={0}", unchecked((MFTEnums.TriggerEventGroup_Flags)Flags));
+      sb.AppendFormat("Flags={0}", (MFTEnums.TriggerEventGroup_Flags)Flags);
       sb.AppendFormat(", AlterHubId={0:n0}", AlterHubId);
       sb.AppendFormat(", AlterDate={0:yyyy-MM-dd HH:mm:ss}", AlterDate);
       sb.AppendFormat(", AlterUser={0}", AlterUser);

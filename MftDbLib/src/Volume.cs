@@ -79,7 +79,7 @@ namespace MftDbLib
       sb.AppendFormat("PrimaryHubId={0:n0}", PrimaryHubId);
       sb.AppendFormat(", VolumeName={0}", VolumeName);
       sb.AppendFormat(", VolumeSerial={0:n0}", VolumeSerial);
-      sb.AppendFormat(", Flags={0}", unchecked((MFTEnums.Volume_Flags)Flags));
+      sb.AppendFormat(", Flags={0}", (MFTEnums.Volume_Flags)Flags);
 
       sb.AppendLine();
       sb.Append("    ");
