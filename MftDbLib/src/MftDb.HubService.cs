@@ -111,7 +111,7 @@ namespace MftDbLib
 				{
 					// A new server takes the next ServerId above the current maximum. Example:
 					// highest ServerId 12 gives 13.
-					int y = checked(EntitiesContext.Servers.Select((Server s) => s.ServerId).Max() + 1);
+					int newServerId = checked(EntitiesContext.Servers.Select((Server s) => s.ServerId).Max() + 1);
 					Server newServer = new Server();
 					newServer.AgentOptions = 0;
 					newServer.AgentReg1 = "";
@@ -142,7 +142,7 @@ namespace MftDbLib
 					newServer.Security = "";
 					newServer.Security2 = 0;
 					newServer.SendIPAddress = "";
-					newServer.ServerId = y;
+					newServer.ServerId = newServerId;
 					newServer.ServerName = CurrentMachine;
 					newServer.ServiceConfigFlags = 0;
 					newServer.ServiceVersion = "";
@@ -159,30 +159,30 @@ namespace MftDbLib
 					// Two listeners are registered on port 7033. They differ only in encryption
 					// type and flags: this one uses encryption type 0 and flags 0, and the next
 					// uses the default config encryption type and flags 64.
-					AgentConfig @as = new AgentConfig();
-					@as.AgentConfigId = Guid.NewGuid();
-					@as.AgentId = server.ServerId;
-					@as.BindingType = 2;
-					@as.EncryptionType = 0;
-					@as.Flags = 0;
-					@as.PortNumber = 7033;
-					@as.ListenAccessName = "";
-					@as.AlterDate = DateTime.UtcNow;
-					@as.AlterUser = UserAndMachineNames;
-					@as.AlterHubId = 0;
-					EntitiesContext.AgentConfigs.Add(@as);
-					AgentConfig by = new AgentConfig();
-					by.AgentConfigId = Guid.NewGuid();
-					by.AgentId = server.ServerId;
-					by.BindingType = 2;
-					by.EncryptionType = (int)SPIComConfigLib.ConnectionConfig.DefaultConfigEncryptionType;
-					by.Flags = 64;
-					by.PortNumber = 7033;
-					by.ListenAccessName = "";
-					by.AlterDate = DateTime.UtcNow;
-					by.AlterUser = UserAndMachineNames;
-					by.AlterHubId = 0;
-					EntitiesContext.AgentConfigs.Add(by);
+					AgentConfig plainListener = new AgentConfig();
+					plainListener.AgentConfigId = Guid.NewGuid();
+					plainListener.AgentId = server.ServerId;
+					plainListener.BindingType = 2;
+					plainListener.EncryptionType = 0;
+					plainListener.Flags = 0;
+					plainListener.PortNumber = 7033;
+					plainListener.ListenAccessName = "";
+					plainListener.AlterDate = DateTime.UtcNow;
+					plainListener.AlterUser = UserAndMachineNames;
+					plainListener.AlterHubId = 0;
+					EntitiesContext.AgentConfigs.Add(plainListener);
+					AgentConfig encryptedListener = new AgentConfig();
+					encryptedListener.AgentConfigId = Guid.NewGuid();
+					encryptedListener.AgentId = server.ServerId;
+					encryptedListener.BindingType = 2;
+					encryptedListener.EncryptionType = (int)SPIComConfigLib.ConnectionConfig.DefaultConfigEncryptionType;
+					encryptedListener.Flags = 64;
+					encryptedListener.PortNumber = 7033;
+					encryptedListener.ListenAccessName = "";
+					encryptedListener.AlterDate = DateTime.UtcNow;
+					encryptedListener.AlterUser = UserAndMachineNames;
+					encryptedListener.AlterHubId = 0;
+					EntitiesContext.AgentConfigs.Add(encryptedListener);
 				}
 				// These fields are set on both new and existing server rows, so the passed
 				// registration and certificate values overwrite any stored ones.
@@ -209,7 +209,7 @@ namespace MftDbLib
 					// Grouping every row under the constant key 1 lets one query return the column
 					// maxima. With no HubControl rows there is no group, so the result is null and
 					// the ranges start from their defaults.
-					var fs = EntitiesContext.HubControls.GroupBy((HubControl c) => 1).Select((IGrouping<int, HubControl> Group) => new
+					var maxima = EntitiesContext.HubControls.GroupBy((HubControl c) => 1).Select((IGrouping<int, HubControl> Group) => new
 					{
 						MaxServerId = Group.Max((HubControl x) => x.ServerIdLast),
 						MaxVolumeId = Group.Max((HubControl x) => x.VolumeIdLast),
@@ -218,42 +218,42 @@ namespace MftDbLib
 						MaxExecId = Group.Max((HubControl x) => x.ExecIdLast),
 						MaxCompletionId = Group.Max((HubControl x) => x.CompletionIdLast)
 					}).FirstOrDefault();
-					HubControl il = new HubControl();
-					il.AlterDate = DateTime.UtcNow;
-					il.HubId = 0;
-					il.HubDBGuid = DBGuid;
-					il.Flags = 0;
-					il.IsActive = false;
-					il.IsGroupMaster = false;
-					il.IsHubMaster = false;
-					il.IsHub = false;
-					il.ServerId = 0;
-					il.ServerName = "MasterRange";
-					il.RuleSetInstanceIdNext = 1;
-					if (fs == null)
+					HubControl masterRange = new HubControl();
+					masterRange.AlterDate = DateTime.UtcNow;
+					masterRange.HubId = 0;
+					masterRange.HubDBGuid = DBGuid;
+					masterRange.Flags = 0;
+					masterRange.IsActive = false;
+					masterRange.IsGroupMaster = false;
+					masterRange.IsHubMaster = false;
+					masterRange.IsHub = false;
+					masterRange.ServerId = 0;
+					masterRange.ServerName = "MasterRange";
+					masterRange.RuleSetInstanceIdNext = 1;
+					if (maxima == null)
 					{
-						il.CompletionIdNext = 1L;
-						il.EncryptionIdNext = 1;
-						il.ExecIdNext = 1L;
-						il.FileIdNext = 1L;
+						masterRange.CompletionIdNext = 1L;
+						masterRange.EncryptionIdNext = 1;
+						masterRange.ExecIdNext = 1L;
+						masterRange.FileIdNext = 1L;
 						// ServerId 1 is treated as already taken, so server numbering continues
 						// from 2.
-						il.ServerIdNext = 2;
-						il.VolumeIdNext = 1;
+						masterRange.ServerIdNext = 2;
+						masterRange.VolumeIdNext = 1;
 					}
 					else
 					{
 						// Each next value continues one past the highest last value any hub has
 						// recorded. Example: FileIdLast maxima 10 and 250 give FileIdNext 251.
 						// Checked arithmetic throws at the type limit instead of wrapping.
-						il.CompletionIdNext = checked(fs.MaxCompletionId + 1L);
-						il.EncryptionIdNext = checked(fs.MaxEncryptionId + 1);
-						il.ExecIdNext = checked(fs.MaxExecId + 1L);
-						il.FileIdNext = checked(fs.MaxFileId + 1L);
-						il.ServerIdNext = checked(fs.MaxServerId + 1);
-						il.VolumeIdNext = checked(fs.MaxVolumeId + 1);
+						masterRange.CompletionIdNext = checked(maxima.MaxCompletionId + 1L);
+						masterRange.EncryptionIdNext = checked(maxima.MaxEncryptionId + 1);
+						masterRange.ExecIdNext = checked(maxima.MaxExecId + 1L);
+						masterRange.FileIdNext = checked(maxima.MaxFileId + 1L);
+						masterRange.ServerIdNext = checked(maxima.MaxServerId + 1);
+						masterRange.VolumeIdNext = checked(maxima.MaxVolumeId + 1);
 					}
-					EntitiesContext.HubControls.Add(il);
+					EntitiesContext.HubControls.Add(masterRange);
 					await SaveChangesAsync(EntitiesContext);
 				}
 				// This hub's own control row is always added, even when the master range row
@@ -273,11 +273,11 @@ namespace MftDbLib
 				EntitiesContext.HubControls.Add(hubControl);
 				await SaveChangesAsync(EntitiesContext);
 			}
-			catch (Exception kq)
+			catch (Exception ex)
 			{
 				// The error details are attached and the exception is rethrown, so the caller
 				// decides how to handle the failure.
-				SPIBaseSource.SPI_AssertErrAttach(kq, "", "");
+				SPIBaseSource.SPI_AssertErrAttach(ex, "", "");
 				throw;
 			}
 			finally
