@@ -43,8 +43,7 @@ namespace MftDbLib
 				LandaRia.SPIException validateException = await ValidateDBAsync(null, null, ValidateDB_Options.None);
 				if (validateException != null)
 				{
-					spiException = validateException;
-					return spiException;
+					return validateException;
 				}
 				using (MFTEntitiesWrapper wrapper = CreateMftEntitiesWrapper(IsolationLevel.ReadCommitted, 0, false))
 				{
@@ -71,8 +70,7 @@ namespace MftDbLib
 					}
 				}
 				BuildDBConfigDataset(false, 0);
-				spiException = null;
-				return spiException;
+				return null;
 			}
 			catch (Exception ex)
 			{
@@ -101,7 +99,7 @@ namespace MftDbLib
 				// New hub number is one above the highest HubId of any server, so each hub in the
 				// table gets a distinct number. Example: highest HubId 3 gives 4. The checked cast
 				// throws once the result passes 32767 rather than wrapping to a negative number.
-				_HubId = checked((short)(1 + Convert.ToInt16(EntitiesContext.Servers.Select((Server s) => s).Max((Server s) => s.HubId))));
+				_HubId = checked((short)(1 + EntitiesContext.Servers.Max((Server s) => s.HubId)));
 				if (SPIBaseSource.cSPI.cSPILog.LogIsActive)
 				{
 					SPIBaseSource.cSPI.cSPILog.InsertMsg($"HubId set to {_HubId:n0}", true, true);
