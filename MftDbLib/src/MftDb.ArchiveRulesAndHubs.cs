@@ -344,7 +344,7 @@ namespace MftDbLib
         /// <summary>
         /// Change the Hub configuration to use or stop using one of the local servers as a Hub. 
         /// This method ca only be called by a Desktop application program. 
-        /// This method can WaitSomeSeconds for user input. 
+        /// This method can wait for user input. 
         /// </summary>
         /// <param name="ServerId"></param>
         /// <param name="IsHub"></param>
@@ -405,13 +405,13 @@ namespace MftDbLib
                         return ReturnValue;
                     }
 
-                    HubControl NewHubControl = HubControls.Where(c => c.ServerId == ServerId).FirstOrDefault();
+                    HubControl ServerHubControl = HubControls.Where(c => c.ServerId == ServerId).FirstOrDefault();
                     if (!IsHub) // Change not be a Hub or connect to a Hub
                     {
                         #region Closing a Hub Service
                         // A missing HubControl row is only logged here. Removal still goes ahead
                         // using the Server row alone.
-                        if (NewHubControl == null && SPIBaseSource.cSPI.cSPILog.LogIsActive)
+                        if (ServerHubControl == null && SPIBaseSource.cSPI.cSPILog.LogIsActive)
                         {
                             SPIBaseSource.cSPI.cSPILog.InsertMsg($"There is no HubControl record for {ServerItem.ServerName}. ", true, true);
                         }
@@ -437,10 +437,10 @@ namespace MftDbLib
                         ReturnValue = 0;
                         // A HubId of 0 is what marks a server as not being a hub.
                         ServerItem.HubId = 0;
-                        if (NewHubControl != null)
+                        if (ServerHubControl != null)
                         {
-                            NewHubControl.IsHub = false;
-                            NewHubControl.AlterDate = DateTime.UtcNow;
+                            ServerHubControl.IsHub = false;
+                            ServerHubControl.AlterDate = DateTime.UtcNow;
                         }
                         SaveChanges(EntitiesContext.MFTEntities);
                         #endregion Closing a Hub Service
@@ -468,13 +468,13 @@ namespace MftDbLib
                         // -1 tells ConfigureNewHub to allocate a new HubId. An existing HubControl
                         // passes its own HubId so the id is reused.
                         Int16 HubIdSource = -1;
-                        if (NewHubControl != null)
+                        if (ServerHubControl != null)
                         {
-                            HubIdSource = NewHubControl.HubId;
-                            NewHubControl.IsHub = true;
-                            NewHubControl.ServerId = ServerItem.ServerId;
-                            NewHubControl.ServerName = ServerItem.ServerName;
-                            NewHubControl.AlterDate = DateTime.UtcNow;
+                            HubIdSource = ServerHubControl.HubId;
+                            ServerHubControl.IsHub = true;
+                            ServerHubControl.ServerId = ServerItem.ServerId;
+                            ServerHubControl.ServerName = ServerItem.ServerName;
+                            ServerHubControl.AlterDate = DateTime.UtcNow;
                         }
                         // The returned HubId becomes the method result. ConfigureNewHub only adds
                         // entities, and the SaveChanges below writes them together with the server
@@ -567,7 +567,7 @@ namespace MftDbLib
                 NewHubControl.AlterDate = DateTime.UtcNow;
                 NewHubControl.HubId = NewServer.HubId;
                 NewHubControl.HubDBGuid = DBGuid;
-                NewHubControl.Flags = (Int32)(0);
+                NewHubControl.Flags = 0;
                 // The new hub starts as not running. Its service is expected to set IsActive
                 // itself.
                 NewHubControl.IsActive = false;

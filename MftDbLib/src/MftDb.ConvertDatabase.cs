@@ -49,7 +49,7 @@ namespace MftDbLib {
                     // least one other state, once per partner. Rows come out grouped by that key,
                     // with the highest FileInstanceId first in each group, so the loop below keeps
                     // that first row and deletes the rest.
-                    var query2 = from fs in mftEntities.FileStates.AsNoTracking()
+                    var duplicateStatesQuery = from fs in mftEntities.FileStates.AsNoTracking()
                                  join fs2 in mftEntities.FileStates on new { fs.FileId, fs.ArchiveNumber, fs.EventDate } equals new { fs2.FileId, fs2.ArchiveNumber, fs2.EventDate }
                                  where fs2.FileInstanceId != fs.FileInstanceId
                                  orderby fs.FileId, fs.ArchiveNumber, fs.EventDate, fs.FileInstanceId descending
@@ -66,7 +66,7 @@ namespace MftDbLib {
                     // The whole duplicate set is loaded before any delete runs, so the batched
                     // deletes below cannot change the rows being read. Each state is kept once, in
                     // the order read, so the kept row is not seen again as its own duplicate.
-                    List<FileState> duplicates = query2.ToList().GroupBy(f => new { f.FileId, f.FileInstanceId }).Select(g => g.First()).ToList();
+                    List<FileState> duplicates = duplicateStatesQuery.ToList().GroupBy(f => new { f.FileId, f.FileInstanceId }).Select(g => g.First()).ToList();
                     foreach (FileState fStat in duplicates) {
                         // The first row of each new (FileId, ArchiveNumber, EventDate) group is
                         // kept and only starts tracking the key. Later rows with the same key fall
@@ -366,7 +366,7 @@ namespace MftDbLib {
                             ExecuteSqlCommand(mftEntities, "DROP INDEX IX_ServerIdVolumePath ON dbo.Volumes ");
                         }
                         catch (Exception) {
-                        };
+                        }
                     }
                     // Unlike the drops above, the create is not guarded. If an index with this
                     // name still exists, the step fails and version 78 is not stored.
