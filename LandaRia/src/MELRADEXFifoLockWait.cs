@@ -1,5 +1,4 @@
 using System;
-using static SPIBaseSource;
 namespace LandaRia
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace MftDbLib
   {
   /// <summary>Keyed by EncryptionId, the id that FileState.EncryptionId refers to.</summary>

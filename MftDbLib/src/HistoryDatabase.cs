@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using LandaRia;
-using SPIStdEnumLib;
 using static SPIStdEnumLib.MFTEnums;
 
 namespace MftDbLib

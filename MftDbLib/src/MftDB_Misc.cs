@@ -1,23 +1,15 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Data.Entity;
 using System.Data;
 using LandaRia;
 using SPIStdBaseWLib;
-using System.Data.Entity.Infrastructure;
 using System.Data.SqlClient;
 using System.Windows;
-using System.Windows.Controls;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Telerik.Windows.Controls;
-using SPIStdEnumLib;
-using SPIComConfigLib;
 using System.IO;
 using SPICryptoLib;
 using System.Threading;
-using SPIDBLib;
 
 namespace MftDbLib
 {

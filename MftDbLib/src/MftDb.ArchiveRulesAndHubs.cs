@@ -4,14 +4,9 @@ using SPIEntityHelperLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using System.Data;
-using System.Data.SqlClient;
-using System.Data.Entity.Infrastructure;
 using System.Data.Entity;
 
 namespace MftDbLib

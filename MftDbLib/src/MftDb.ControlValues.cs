@@ -1,34 +1,10 @@
 using System;
-
-using SPIStdEnumLib;
-using LandaRia;
 using SPIStdBaseWLib;
 using System.Data;
-using System.Data.SqlClient;
-using System.Data.Entity;
-using System.Data.OleDb;
-using System.Windows;
-
-using SPIDBLib;
 using SPIEntityHelperLib;
 using System.Threading.Tasks;
-using Telerik.Windows.Controls;
-using System.Windows.Controls;
 using System.IO;
-using System.Reflection;
-using System.Data.Common;
 using System.Linq;
-using System.Data.Entity.Core.Objects;
-using System.Data.Entity.Infrastructure;
-using System.Windows.Interop;
-using Microsoft.Win32;
-using System.ComponentModel;
-using System.Xml.XPath;
-using System.Windows.Threading;
-using System.Resources;
-using System.Data.Entity.ModelConfiguration.Conventions;
-using SPICryptoLib;
-using System.IO.Compression;
 
 namespace MftDbLib
 {

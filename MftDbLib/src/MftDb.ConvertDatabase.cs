@@ -4,10 +4,7 @@ using System.Reflection;
 using System.Data;
 using System.Text;
 using LandaRia;
-using SPIEntityHelperLib;
-using System.Data.Entity;
 using System.Linq;
-using SPIDBLib;
 
 namespace MftDbLib {
     public partial class MftDb {

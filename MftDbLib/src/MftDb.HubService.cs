@@ -1,17 +1,10 @@
 using System;
 using System.Data;
 using System.Data.Entity;
-using System.Data.Entity.Core.EntityClient;
-using System.Data.Entity.Core.Objects;
-using System.Data.Entity.Infrastructure;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using System.Xml.Serialization;
 
 using static SPIEntityHelperLib.EntityHelper;
 using static SPIStdBaseWLib.SPIBaseW;

@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity.Core.EntityClient;
-using System.Data.Entity.Core.Objects;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Windows;
-
-
-using System.Data.Common;
 
 
 using System.Collections.ObjectModel;

@@ -8,12 +8,9 @@ using System.Threading.Tasks;
 using LandaRia;
 using SPIWPFLib;
 using SPIEntityHelperLib;
-using SPIComConfigLib;
-using SPICryptoLib;
 using SPIStdEnumLib;
 using SPIStdBaseWLib;
 using System.Security.Cryptography.X509Certificates;
-using System.IO;
 using System.Threading;
 
 namespace MftDbLib

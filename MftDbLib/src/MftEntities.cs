@@ -1,4 +1,3 @@
-using System.Data;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 

@@ -10,10 +10,8 @@ using System.Timers;
 
 using static SPIBaseSource;
 using SPICryptoLib;
-using SPIEntityHelperLib;
 using LandaRia;
 using SPIStdBaseWLib;
-using SPIStdEnumLib;
 using SPIWPFLib;
 
 namespace MftDbLib

@@ -1,10 +1,7 @@
 using System;
 using System.Text;
-using LandaRia;
-using SPIStdEnumLib;
 
 using static SPIStdEnumLib.MFTEnums;
-using static SPIStdEnumLib.SPILogEnums;
 
 
 namespace MftDbLib

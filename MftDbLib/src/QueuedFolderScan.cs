@@ -2,8 +2,6 @@ using System;
 using System.Text;
 
 using ProtoBuf;
-
-using LandaRia;
 using SPIStdEnumLib;
 
 

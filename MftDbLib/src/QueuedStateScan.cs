@@ -1,12 +1,7 @@
 using System;
 using System.Text;
 using ProtoBuf;
-
-using LandaRia;
 using SPIStdEnumLib;
-
-using static SPIStdEnumLib.MFTEnums;
-using static SPIStdEnumLib.SPILogEnums;
 
 
 namespace MftDbLib

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.IO;
-using LandaRia;
 using SPIStdEnumLib;
 
 using static SPIStdEnumLib.MFTEnums;
-using static SPIStdEnumLib.SPILogEnums;
 
 
 namespace MftDbLib

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using LandaRia;
 using SPIStdEnumLib;
-using static SPIStdEnumLib.MFTEnums;
 
 
 namespace MftDbLib

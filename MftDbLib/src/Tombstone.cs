@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using SPIStdEnumLib;
 
-using ProtoBuf;
-
 namespace MftDbLib
   {
   /// <summary>

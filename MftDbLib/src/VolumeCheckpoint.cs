@@ -1,8 +1,5 @@
 using System;
 using System.Text;
-using SPIStdEnumLib;
-
-using ProtoBuf;
 
 namespace MftDbLib
   {
